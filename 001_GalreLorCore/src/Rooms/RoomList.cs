@@ -83,7 +83,7 @@ public static class RoomList
         // Being joined here takes precedence over Open and Closed; a null or empty current ID
         // never matches.
         var state = !string.IsNullOrEmpty(currentRoomId) && RoomIdComparer.Equals(roomId, currentRoomId)
-            ? RoomListState.JoinedHere
+            ? RoomListState.Current
             : liveRoom is null ? RoomListState.Closed : RoomListState.Open;
         return new RoomListEntry(
             roomId,

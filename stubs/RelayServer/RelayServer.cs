@@ -281,8 +281,13 @@ public sealed class RelayServer : IAsyncDisposable
                 case "CAMERA_INTENT_SET":
                     if (!message.CameraDesired) room.Cameras.Remove(member.Id);
                     break;
+                case "SCREEN_SHARE_REQUEST" when room.SharerId != Guid.Empty && room.SharerId != member.Id
+                                                 && room.ShareStartedRevision > message.MediaRevision:
+                    // The requester has not yet seen the current share: it cannot take it over.
+                    return new RalbeZo { Action = "MEDIA_REJECTED", RoomId = room.Id, MediaRejectReason = "ScreenShareActive", MediaRevision = room.MediaRevision };
                 case "SCREEN_SHARE_REQUEST":
                     room.SharerId = member.Id;
+                    room.ShareStartedRevision = room.MediaRevision + 1;
                     break;
                 case "SCREEN_SHARE_STOP" when room.SharerId == member.Id:
                     room.SharerId = Guid.Empty;
@@ -500,6 +505,7 @@ public sealed class RelayServer : IAsyncDisposable
         public List<Member> Members { get; } = [];
         public long MediaRevision { get; set; }
         public Guid SharerId { get; set; }
+        public long ShareStartedRevision { get; set; }
         public List<Guid> Cameras { get; } = [];
     }
 

@@ -7,6 +7,8 @@ using Xunit;
 namespace GalreLor.Tests;
 
 /// <summary>The connection classes against the relay stand-in on free loopback ports, over plain TCP.</summary>
+/// <remarks>Every test class that connects joins the "Relay" collection: the insecure mode is static.</remarks>
+[Collection("Relay")]
 public sealed class RelayConnectionTests : IAsyncLifetime
 {
     private const string RoomId = "123456789";

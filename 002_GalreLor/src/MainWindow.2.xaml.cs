@@ -1,17 +1,8 @@
 using QuavoVex;
 using Newtonsoft.Json;
-using GalreLor.Cameras;
 using GalreLor.Core.Audio;
-using GalreLor.Core.Cameras;
 using GalreLor.Core.Chat;
 using GalreLor.Core.Rooms;
-using GalreLor.Core.Presentation;
-using GalreLor.Core.Desktop;
-using GalreLor.Core.Mouse;
-using GalreLor.Core.Screen;
-using GalreLor.Core.Subtitles;
-using GalreLor.Speech;
-using GalreLor.Subtitles;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -827,6 +818,39 @@ public partial class MainWindow : Window
         HttpClient client = new HttpClient(handler);
         client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", AlreDexProtocol.BuildUpdateUserAgent(VERSION));
         return client;
+    }
+
+    /// <summary>
+    /// Reads the signed manifest of the installer, or of the portable copy, and returns it once its
+    /// signature checks out against the pinned key; throws when it cannot be fetched or verified.
+    /// </summary>
+    private async Task<UpdateInfo?> QueryLatestClientVersionAsync()
+    {
+        bool portable = PortableDistribution.IsPortable;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var handler = new HttpClientHandler { AllowAutoRedirect = false };
+        using var httpClient = CreateUpdateHttpClient(handler);
+        using var response = await httpClient.GetAsync(
+            portable ? PortableDistribution.ManifestUri : UPDATE_MANIFEST_URI,
+            HttpCompletionOption.ResponseHeadersRead,
+            timeout.Token);
+        if (response.StatusCode != System.Net.HttpStatusCode.OK)
+            throw new HttpRequestException($"The update server returned HTTP {(int)response.StatusCode}.");
+
+        // One byte more than the limit is read, so an oversized manifest is refused by the
+        // verification instead of being cut to a valid length.
+        await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
+        var buffer = new byte[UpdateManifestSecurity.MaximumManifestBytes + 1];
+        int length = await input.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, timeout.Token);
+        string json = System.Text.Encoding.UTF8.GetString(buffer, 0, length);
+
+        Uri download = portable ? PortableDistribution.DownloadUri : UPDATE_SETUP_URI;
+        UpdateManifest manifest = UpdateManifestSecurity.ParseAndVerifyPinned(
+            json,
+            portable ? PortableDistribution.UpdatePlatform : "windows-x64",
+            Path.GetFileName(download.AbsolutePath),
+            out Version version);
+        return new UpdateInfo(version, manifest);
     }
 
 }

@@ -31,20 +31,11 @@ using DirectShowLib;
 using QuavoVex;
 using GalreLor.Core.Chat;
 using GalreLor.Core.Audio;
-using GalreLor.Core.Crypto;
-using GalreLor.Core.FileTransfer;
-using GalreLor.Core.Integrity;
 using GalreLor.Core.Media;
-using GalreLor.Core.Network;
-using GalreLor.Core.Platforms;
-using GalreLor.Core.Protocol;
-using GalreLor.Core.Protocol.Binary;
 using GalreLor.Core.Rooms;
-using GalreLor.Core.Transport;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using SvgImage = SharpVectors.Converters.SvgImage;
 
 public partial class MainWindow : Window {
     private sealed record UpdateInfo(Version Version, UpdateManifest Manifest);

@@ -241,7 +241,7 @@ namespace GalreLor
                 lstTranscript.ScrollIntoView(lstTranscript.Items[lstTranscript.Items.Count - 1]);
                 // The transcript is kept in a separate export list so it can be saved even though
                 // the list box holds only display entries.
-                transcriptExportEntries.Add(new ChatExportEntry(DateTime.Now, sender + ": " + transcript.TranscriptText, null, ChatExportKind.Transcript, null));
+                transcriptExportEntries.Add(new ChatExportEntry(DateTime.Now, sender + ": " + transcript.TranscriptText, null, ChatExportKind.Subtitle, null));
                 btnSaveChat.IsEnabled = true;
                 chatExportDirty = true;
             });
@@ -294,7 +294,7 @@ namespace GalreLor
             }
             // Clicking only stops when this client is the active sharer. If someone else is
             // sharing, the click goes on to take over, as the tooltip in SyncSharingButtons says.
-            if (coordinator.Mode == RoomMediaMode.ScreenSharing && coordinator.ScreenSharerId == MyClientId)
+            if (coordinator.Mode == RoomMediaMode.ScreenShare && coordinator.ScreenSharerId == MyClientId)
             {
                 await coordinator.StopScreenShareAsync();
                 return;
@@ -348,7 +348,7 @@ namespace GalreLor
             btnCameraToggle.IsChecked = coordinator?.CameraDesired == true;
             btnScreenShareToggle.IsChecked = isSharing;
             bool takeover = coordinator != null
-                && coordinator.Mode == RoomMediaMode.ScreenSharing
+                && coordinator.Mode == RoomMediaMode.ScreenShare
                 && coordinator.ScreenSharerId != MyClientId;
             // The share button stays enabled while another client is sharing, because clicking it
             // takes over.
@@ -528,7 +528,7 @@ namespace GalreLor
             coordinator.CameraCaptureStatusChanged += (status, error) => Dispatcher.Invoke(() =>
             {
                 AddDebugCamera($"[CAM] CameraCaptureStatusChanged: {status}" + (error != null ? " (" + error + ")" : ""));
-                if (status == CameraCaptureStatus.Failed)
+                if (status == CameraCaptureStatus.Error)
                 {
                     AddLog("Camera error: " + error);
                 }
@@ -563,7 +563,7 @@ namespace GalreLor
                 $"CameraParticipants=[{string.Join(",", coordinator.Participants.Where(p => p.CameraSending).Select(p => p.DisplayName))}]");
             Guid previousSharerId = currentSharerId;
             bool previousSharing = isSharing;
-            Guid newSharerId = coordinator.Mode == RoomMediaMode.ScreenSharing
+            Guid newSharerId = coordinator.Mode == RoomMediaMode.ScreenShare
                 ? coordinator.ScreenSharerId
                 : Guid.Empty;
             // This client is treated as sharing only in ScreenSharing mode with its own id as
@@ -661,7 +661,7 @@ namespace GalreLor
         {
             // The camera grid is also shown while this client shares its screen, as long as others
             // send camera, because its own screen is not shown locally.
-            bool showCameraGrid = coordinator.Mode == RoomMediaMode.CameraGrid || (isSharing && HasRemoteCameraSenders());
+            bool showCameraGrid = coordinator.Mode == RoomMediaMode.Cameras || (isSharing && HasRemoteCameraSenders());
             cameraGrid.Visibility = showCameraGrid ? Visibility.Visible : Visibility.Collapsed;
             imgDisplay.Visibility = showCameraGrid ? Visibility.Collapsed : Visibility.Visible;
             if (showCameraGrid)

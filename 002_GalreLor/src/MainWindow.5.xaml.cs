@@ -1,8 +1,5 @@
 using GalreLor.Core.Audio;
-using GalreLor.Core.Input.KeyMap;
 using GalreLor.Core.Media;
-using GalreLor.Core.SessionRecording;
-using GalreLor.Core.Subtitles;
 using Newtonsoft.Json;
 using NAudio.Wave;
 using System;
@@ -765,7 +762,7 @@ namespace GalreLor
             mediaCoordinator?.ReportAudioLevel(audioChannelSender, AudioLevelMeter.RootMeanSquare(data.AsSpan(audioOffset, audioLength)));
             // Recording and the level meter are fed before the speaker-mute check, so a muted
             // speaker still records and still shows who is talking.
-            CaptureRecordingAudio(RecordingAudioSource.ParticipantsAndHost, MemoryMarshal.Cast<byte, short>(data.AsSpan(audioOffset, audioLength)));
+            CaptureRecordingAudio(RecordingAudioSource.RoomPlayback, MemoryMarshal.Cast<byte, short>(data.AsSpan(audioOffset, audioLength)));
             // -1 marks "no previous packet", so the first packet after a reset can never count as
             // jitter and raise the latency target.
             double arrivalGapMs = -1;

@@ -117,27 +117,6 @@ namespace GalreLor
             WindowState = WindowState.Minimized;
         }
 
-        private void BringWindowToFront()
-        {
-            Dispatcher.Invoke(() =>
-            {
-                if (WindowState == WindowState.Minimized)
-                {
-                    WindowState = windowStateBeforeSharing;
-                }
-
-                // Cleared even when the window was not minimized, so a later restore does not act
-                // on a stale sharing state.
-                minimizedForSharing = false;
-                Activate();
-                // Setting Topmost on and straight off raises the window above others without
-                // leaving it pinned on top.
-                Topmost = true;
-                Topmost = false;
-                Focus();
-            });
-        }
-
         private void UpdateWebViewersButton()
         {
             if (btnWebViewers == null)
@@ -169,7 +148,7 @@ namespace GalreLor
             SetWebViewersAllowed(!webViewersAllowed, persistAsPreference: true);
         }
 
-        private void SetWebViewersAllowed(bool allowed, bool persistAsPreference)
+        private void SetWebViewersAllowed(bool allowed, bool persistAsPreference = false)
         {
             webViewersAllowed = allowed;
             UpdateWebViewersButton();
@@ -433,7 +412,7 @@ namespace GalreLor
 
             if (sessionVideoRecorder.IsRecording)
             {
-                StopSessionRecordingIfActive("You stopped recording this session.", showLocalNotice: true, sendNoticeToRoom: true);
+                StopSessionRecordingIfActive("You stopped recording this session.", showErrorDialog: true, announceStop: true);
             }
             else
             {

@@ -58,10 +58,10 @@ namespace GalreLor
                     dialog.FileName,
                     connectedRoomId,
                     displayGrid,
-                    captureFrequency: 5,
-                    getOverlayHtml: BuildRecordingOverlayText,
-                    getAudioSampleIndex: CurrentRecordingAudioSampleIndex,
-                    flushAudioTail: FlushRecordingAudioTail);
+                    framesPerSecond: 5,
+                    overlayTextProvider: BuildRecordingOverlayText,
+                    audioTimelineIndexProvider: CurrentRecordingAudioSampleIndex,
+                    audioTailFlush: FlushRecordingAudioTail);
             }
             catch (Exception startException)
             {
@@ -105,7 +105,7 @@ namespace GalreLor
         /// <summary>
         /// Stops an active recording. No-op when none is running.
         /// </summary>
-        private void StopSessionRecordingIfActive(string logMessage, bool showErrorDialog, bool announceStop = true)
+        private void StopSessionRecordingIfActive(string logMessage, bool showErrorDialog = false, bool announceStop = true)
         {
             if (!sessionVideoRecorder.IsRecording)
             {
@@ -649,7 +649,7 @@ namespace GalreLor
                 // If the hand-over to the elevated client fails, the window stays open so the
                 // session is not lost.
                 e.Cancel = true;
-                App.ReportError("Could not hand over to the elevated client", exception, showDialog: true);
+                App.ReportError("Could not hand over to the elevated client", exception, showMessage: true);
                 return;
             }
             // Stop the session recording before anything else is torn down, so the file is
@@ -732,7 +732,7 @@ namespace GalreLor
                     new TimeoutException(
                         $"Still running {ShutdownGracePeriod.TotalSeconds:0} s after the window closed. " +
                         $"Last completed step: {shutdownPhase}."),
-                    showDialog: false);
+                    showMessage: false);
                 // This is reached only if the process outlived the grace period. The error is
                 // reported first so the hang leaves a trace.
                 Process.GetCurrentProcess().Kill();

@@ -45,7 +45,7 @@ namespace GalreLor
         // App-level error log that the user can share with support or developers
         internal ObservableCollection<ChatEntry> LogEntries { get; } = new();
 
-        private bool MicrophoneDuckingActive => echoSuppressionMode == EchoSuppressionMode.Ducking;
+        private bool MicrophoneDuckingActive => echoSuppressionMode == EchoSuppressionMode.HalfDuplexDucking;
 
         private bool EchoCancellerActive => echoSuppressionMode == EchoSuppressionMode.EchoCanceller;
 

@@ -37,8 +37,8 @@ namespace GalreLor
 
             // Owner buttons - never on the own row.
             if (client != null && !isMe &&
-                ((room.State == RoomListState.Connected && isRoomOwner) ||
-                 (CanOpenFurtherRooms && room.State == RoomListState.Available)))
+                ((room.State == RoomListState.Current && isRoomOwner) ||
+                 (CanOpenFurtherRooms && room.State == RoomListState.Open)))
             {
                 var controls = new StackPanel { Orientation = Orientation.Horizontal, Tag = RoomControlsTag };
                 controls.Children.Add(CreateModerationButton("IconMicSmall", !participant.MicrophoneMutedByOwner,
@@ -116,7 +116,7 @@ namespace GalreLor
             menu.Items.Add(new Separator());
             // A name can be released only while its room is offline. Otherwise the menu item stays
             // visible but disabled.
-            var releasable = row.State == RoomListState.Offline; // otherwise: switch offline first
+            var releasable = row.State == RoomListState.Closed; // otherwise: switch offline first
             AddMenuItem(releasable ? "Release name" : "Release name (switch it offline first)",
                 () => _ = ReleaseRoomNameFromTabAsync(row.RoomId), releasable);
 
@@ -508,7 +508,7 @@ namespace GalreLor
                 ComputerName = Environment.MachineName,
                 DisplayName = displayName,
                 TargetClientId = participant.ClientId,
-                TargetRoomId = room.State == RoomListState.Connected ? null : room.RoomId
+                TargetRoomId = room.State == RoomListState.Current ? null : room.RoomId
             });
         }
 
@@ -712,7 +712,7 @@ namespace GalreLor
             UpdateRecordingButton();
             // The new room is told that the recording continues, after the frame source has been
             // pointed at the new session.
-            SendMessage("RECORDING_STARTED");
+            SendMessage("RECORDING_STARTED", string.Empty);
             AddLog($"The recording continues in room {FormatRoomIdForDisplay(connectedRoomId)}.");
         }
     }

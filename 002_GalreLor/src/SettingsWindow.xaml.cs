@@ -118,7 +118,7 @@ namespace GalreLor
             initialSupporterKey = currentSupporterKey;
             txtDisplayName.Text = currentDisplayName;
 
-            foreach (var language in JalvoRio.SubtitleLanguages)
+            foreach (var language in AlreDexProtocol.SubtitleLanguages)
             {
                 cmbSpokenLanguage.Items.Add(new ComboBoxItem
                 {
@@ -131,7 +131,7 @@ namespace GalreLor
             // An unknown or missing stored code gives -1 from FindIndex, which Math.Max turns into
             // the first language.
             cmbSpokenLanguage.SelectedIndex = Math.Max(0,
-                JalvoRio.SubtitleLanguages.ToList().FindIndex(language => language.Code == storedLanguage));
+                AlreDexProtocol.SubtitleLanguages.ToList().FindIndex(language => language.Code == storedLanguage));
 
             chkAutoAllowCommunication.IsChecked = autoAllowCommunication;
             chkWebViewersAllowed.IsChecked = webViewersAllowed;

@@ -40,6 +40,10 @@ namespace QuavoVex
         [JsonProperty] public string SupporterLicenseState { get; set; }
         [JsonProperty] public bool IsSupporter { get; set; } = false;
         [JsonProperty] public bool IsRoomOwner { get; set; } = false;
+        /// <summary>
+        /// Sent in CONNECT: a supporter wants guests to share their screen on joining.
+        /// </summary>
+        [JsonProperty] public bool GuestAutoShare { get; set; } = false;
         [JsonProperty] public List<string> ReservedRoomIds { get; set; }
         [JsonProperty] public List<string> OwnerSecretRoomIds { get; set; }
         [JsonProperty] public bool IsWebViewer { get; set; } = false;

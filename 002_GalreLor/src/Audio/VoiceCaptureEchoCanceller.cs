@@ -30,7 +30,7 @@ internal sealed class VoiceCaptureEchoCanceller : IAcousticEchoCanceller
 
     public AudioFormat Format => AudioFormat.Wire;
 
-    public EchoCancellerHealth Health => receivedAudio ? EchoCancellerHealth.Running : EchoCancellerHealth.WarmingUp;
+    public EchoCancellerHealth Health => receivedAudio ? EchoCancellerHealth.Healthy : EchoCancellerHealth.Unknown;
 
     private VoiceCaptureEchoCanceller(IMediaObject mediaObject)
     {

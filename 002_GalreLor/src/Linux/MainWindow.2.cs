@@ -18,12 +18,11 @@ using System.Net.Sockets;
 using System.Threading.Channels;
 using GalreLor.Core.Chat;
 using GalreLor.Core.FileTransfers;
-using GalreLor.Core.Frames;
-using GalreLor.Core.History;
 using GalreLor.Core.Media;
 using GalreLor.Core.Connection;
 using QuavoVex;
 using GalreLor.Linux.Platform;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace GalreLor.Linux;
 
@@ -41,7 +40,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private readonly SettingsStore _settingsStore = new();
     private readonly LinuxScreenCaptureService _screenCapture = new();
     private readonly SharedClickIndicatorRenderer _clickIndicatorRenderer = new();
-    private readonly ILinuxInputInjection _inputInjection = RemoteInputServiceFactory.Create();
+    private readonly IRemoteInputService _inputInjection = RemoteInputServiceFactory.Create();
     private readonly LinuxClipboardService _systemClipboard = new();
     /// <summary>
     /// Remote key codes currently held down. A set means a repeated key-down for the same key is

@@ -10,10 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using GalreLor.AvaloniaHost;
 using GalreLor.Core;
-using GalreLor.Core.Communication;
-using GalreLor.Core.Mdi;
 using GalreLor.Core.Media;
 using Svg.Skia;
 
@@ -228,8 +225,8 @@ namespace GalreLor.Linux
                 }
                 else if (WindowState == WindowState.Maximized)
                 {
-                    _settings.WindowWidth = RestoreBounds.Width;
-                    _settings.WindowHeight = RestoreBounds.Height;
+                    _settings.WindowWidth = _normalClientSize.Width;
+                    _settings.WindowHeight = _normalClientSize.Height;
                 }
                 _settings.WindowMaximized = WindowState == WindowState.Maximized;
                 // Negative positions, for example from a window partly on a screen left of the
@@ -270,7 +267,8 @@ namespace GalreLor.Linux
         {
             try
             {
-                await _inputInjection.InjectAsync(message);
+                var screen = Screens.Primary?.Bounds ?? default;
+                await _inputInjection.InjectAsync(message, screen.Width, screen.Height);
             }
             catch (Exception error)
             {

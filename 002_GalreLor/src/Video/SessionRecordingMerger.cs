@@ -186,7 +186,8 @@ internal static class SessionRecordingMerger
         IMFAttributes attributes = (IMFAttributes)Marshal.GetTypedObjectForIUnknown(attributesPtr, typeof(IMFAttributes));
         Marshal.Release(attributesPtr);
 
-        MediaFoundationInterop.Check(attributes.SetUINT32(ref MediaFoundationInterop.MF_SINK_WRITER_DISABLE_THROTTLING, 1));
+        Guid key = MediaFoundationInterop.MF_SINK_WRITER_DISABLE_THROTTLING;
+        MediaFoundationInterop.Check(attributes.SetUINT32(ref key, 1));
 
         nint unknown = Marshal.GetIUnknownForObject(attributes);
         Marshal.FinalReleaseComObject(attributes);
@@ -254,7 +255,7 @@ internal static class SessionRecordingMerger
         {
             uint flags;
             MediaFoundationInterop.Check(reader.ReadSample(streamIndex, 0, out _, out flags, out long timestamp, out nint samplePtr));
-            endOfStream = (flags & MediaFoundationInterop.MF_SOURCE_READERF_ENDOFSTREAM) != 0;
+            endOfStream = (flags & MediaFoundationInterop.SourceReaderEndOfStream) != 0;
 
             // A read can return no sample, for example alongside the end-of-stream flag. In a
             // do-while, continue still evaluates the loop condition, so the end flag ends the loop

@@ -102,9 +102,20 @@ internal static class PipeWireAudioDeviceService
         var inputs = new List<PipeWireAudioDevice>();
         var outputs = new List<PipeWireAudioDevice>();
         var section = DeviceSection.None;
+        var inAudio = false;
         foreach (var rawLine in (await outputTask.ConfigureAwait(false)).Split('\n'))
         {
             var line = rawLine.Trim();
+            // Top-level parts ("Audio", "Video", "Settings") start in the first column; only the
+            // Audio part lists sound devices, the Video part has Sinks and Sources of its own.
+            if (rawLine.Length > 0 && char.IsLetter(rawLine[0]))
+            {
+                inAudio = line == "Audio";
+                section = DeviceSection.None;
+                continue;
+            }
+            if (!inAudio)
+                continue;
             // Header lines such as "├─ Sinks:" end with the section name; they are matched before
             // the generic tree-branch check below, which would otherwise reset the section.
             if (line.EndsWith("Sinks:", StringComparison.Ordinal))

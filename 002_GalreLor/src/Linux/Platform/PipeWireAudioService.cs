@@ -35,7 +35,7 @@ internal sealed class PipeWireAudioService : IAsyncDisposable
     /// microphone.
     /// </summary>
     private bool MicrophoneDuckingActive =>
-        _echoSuppressionMode == EchoSuppressionMode.MicrophoneDucking;
+        _echoSuppressionMode == EchoSuppressionMode.HalfDuplexDucking;
 
     /// <summary>
     /// Held while the loudspeaker carries someone else's voice. Any microphone input inside
@@ -73,7 +73,7 @@ internal sealed class PipeWireAudioService : IAsyncDisposable
     private volatile bool _playbackMuted;
     private string _inputDeviceName = string.Empty;
     private string _outputDeviceName = string.Empty;
-    private EchoSuppressionMode _echoSuppressionMode = EchoSuppressionMode.MicrophoneDucking;
+    private EchoSuppressionMode _echoSuppressionMode = EchoSuppressionMode.HalfDuplexDucking;
     /// <summary>
     /// Holds up to 64 received packets; when playback falls behind, the oldest audio is dropped so
     /// latency stays bounded.
@@ -199,11 +199,11 @@ internal sealed class PipeWireAudioService : IAsyncDisposable
                     out echoCancelSource,
                     out echoCancelSink
                 );
-            // NotAvailable turns microphone ducking off; the server-side echo cancellation takes
+            // EchoCanceller turns microphone ducking off; the sound server's echo cancellation takes
             // its place.
             _echoSuppressionMode = hasEchoCancellation
-                ? EchoSuppressionMode.NotAvailable
-                : EchoSuppressionMode.MicrophoneDucking;
+                ? EchoSuppressionMode.EchoCanceller
+                : EchoSuppressionMode.HalfDuplexDucking;
 
             // A leftover ducking window must not carry into a session without microphone ducking.
             if (hasEchoCancellation)

@@ -438,6 +438,7 @@ namespace GalreLor
                         UpdateMuteSpeakerButton();
 
                         StartAudioChannel(serverHost, audioPort, connectedRoomId, MyClientId);
+                        ResumeElevatedSession();
                         if (isSupporter)
                         {
                             AddLog(isRoomOwner

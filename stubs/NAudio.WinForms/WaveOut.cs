@@ -1,5 +1,5 @@
 // Stand-in for NAudio.WinForms' WaveOut (NAudio.WinForms 2.2.1 is not served here): only the static
-// device enumeration the client calls, read from winmm like the original.
+// device enumeration the client calls, read from winmm.
 using System.Runtime.InteropServices;
 
 namespace NAudio.Wave

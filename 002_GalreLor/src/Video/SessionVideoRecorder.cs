@@ -63,8 +63,8 @@ internal sealed class SessionVideoRecorder
 
     /// <summary>
     /// Creates the file and starts recording; throws when the writer cannot be set up. Must be
-    /// called on the source's UI thread. Positions come from the audio timeline while it runs, so
-    /// the frames and the pushed audio share one clock; otherwise from a clock of its own.
+    /// called on the source's UI thread. Positions come from the audio timeline when one is given,
+    /// so the frames and the pushed audio share one clock; otherwise from a clock of its own.
     /// </summary>
     public void Start(string path, FrameworkElement source, int framesPerSecond, Func<string> overlayTextProvider,
                       Func<long>? audioTimelineIndexProvider, Func<byte[]?>? frameOverride)
@@ -73,15 +73,9 @@ internal sealed class SessionVideoRecorder
         this.framesPerSecond = framesPerSecond;
         this.overlayTextProvider = overlayTextProvider;
         this.frameOverride = frameOverride;
-        if (audioTimelineIndexProvider != null && audioTimelineIndexProvider() > 0)
-        {
-            clock = audioTimelineIndexProvider;
-        }
-        else
-        {
-            long started = Stopwatch.GetTimestamp();
-            clock = () => Stopwatch.GetElapsedTime(started).Ticks * TimelineSampleRate / TimeSpan.TicksPerSecond;
-        }
+        long started = Stopwatch.GetTimestamp();
+        clock = audioTimelineIndexProvider
+            ?? (() => Stopwatch.GetElapsedTime(started).Ticks * TimelineSampleRate / TimeSpan.TicksPerSecond);
         startIndex = clock();
 
         var ready = new TaskCompletionSource();

@@ -12,6 +12,8 @@ public sealed class ClientSettings
     public string DisplayName { get; set; } = string.Empty;
     public string SpokenLanguage { get; set; } = string.Empty;
     public string RoomId { get; set; } = string.Empty;
+    /// <summary>Rooms joined before, the latest first; offered in the room box.</summary>
+    public List<string> RecentRoomIds { get; set; } = [];
     /// <summary>Blank names leave the choice to the system default device.</summary>
     public string MicrophoneDeviceName { get; set; } = string.Empty;
     public string SpeakerDeviceName { get; set; } = string.Empty;

@@ -15,6 +15,8 @@ internal sealed class CameraTilePanel : Panel
     public static readonly AttachedProperty<double> AspectRatioProperty =
         AvaloniaProperty.RegisterAttached<CameraTilePanel, Control, double>("AspectRatio", VideoGridLayout.DefaultTileAspectRatio);
 
+    static CameraTilePanel() => AffectsParentArrange<CameraTilePanel>(AspectRatioProperty);
+
     public static void SetAspectRatio(Control tile, double aspectRatio) => tile.SetValue(AspectRatioProperty, aspectRatio);
 
     protected override Size MeasureOverride(Size availableSize)

@@ -353,6 +353,9 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
         // The layout is built before any event handler is attached. Handlers write to controls
         // that only exist after BuildLayout has run.
         Content = BuildLayout();
+        WireMediaControls();
+        WireSessionControls();
+        WireControlButtons();
 
         _connection.MessageReceived += OnMessageReceived;
         _connection.ScreenReceived += OnScreenReceived;

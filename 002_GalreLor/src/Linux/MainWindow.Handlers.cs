@@ -21,11 +21,77 @@ public sealed partial class MainWindow
 
     private void OnMessageReceived(RalbeZo message) => Dispatcher.UIThread.Post(() => HandleServerMessage(message));
 
+    /// <summary>
+    /// The in-session messages (README "Action names"). Media messages reach the coordinator
+    /// through its transport; RC_* go to the remote-control part.
+    /// </summary>
     private void HandleServerMessage(RalbeZo message)
     {
+        // A message posted before the session ended belongs to it, not to the next one.
+        if (_connectedUtc == DateTime.MinValue)
+            return;
         switch (message.Action)
         {
             case "PONG":
+            case "MEDIA_STATE":
+            case "MEDIA_REJECTED":
+            case "SCREEN_KEYFRAME_REQUEST":
+                break;
+            case "PARTICIPANT_JOINED":
+                OnParticipantJoined(message);
+                break;
+            case "PARTICIPANT_LEFT":
+                OnParticipantLeft(message.ClientId);
+                break;
+            case "UPDATE_DISPLAY_NAME" when _participantNames.ContainsKey(message.ClientId):
+                _participantNames[message.ClientId] = message.ParticipantName;
+                RefreshParticipantList();
+                break;
+            case "UPDATE_SPOKEN_LANGUAGE" when _participantNames.ContainsKey(message.ClientId):
+                _participantLanguages[message.ClientId] = message.SpokenLanguage ?? string.Empty;
+                RefreshParticipantList();
+                break;
+            case "PARTICIPANT_AUDIO_STATE":
+                ApplyParticipantAudioState(message);
+                break;
+            case "CHAT":
+                OnChatReceived(message);
+                break;
+            case "CHAT_TRANSLATION":
+                ApplyChatTranslation(message);
+                break;
+            case "TYPING":
+                OnTypingReceived(message);
+                break;
+            case "TRANSCRIPT":
+                ShowTranscript(message);
+                break;
+            case "TRANSCRIPTION_STARTED" or "TRANSCRIPTION_STOPPED":
+                _transcriptionActiveInRoom = message.Action == "TRANSCRIPTION_STARTED";
+                if (!_transcriptionActiveInRoom)
+                    ClearSubtitles();
+                UpdateUiState();
+                break;
+            case "RECORDING_STARTED" or "RECORDING_STOPPED":
+                _recordingActiveInRoom = message.Action == "RECORDING_STARTED" && message.ClientId != _connection.ClientId;
+                UpdateUiState();
+                break;
+            case "CURSOR":
+                UpdateRemoteCursor(message);
+                break;
+            case "KICKED":
+                _ = EndSessionByServerAsync(message, "Removed from room", "You have been removed from this room by the owner.");
+                break;
+            case "ROOM_CLOSED":
+                _ = EndSessionByServerAsync(message, "Room closed", message.RoomCloseReason == "OwnerDisconnected"
+                    ? "The supporter did not reconnect. The room was closed."
+                    : "The supporter closed the room.");
+                break;
+            case "ROOM_EXPIRED":
+                _ = EndSessionByServerAsync(message, "Room time expired", "The maximum room duration has been reached.");
+                break;
+            case { } action when action.StartsWith("RC_", StringComparison.Ordinal):
+                HandleRemoteControlMessage(message);
                 break;
             default:
                 LogEntries.Add($"{DateTime.Now:HH:mm:ss} Server message {message.Action}");
@@ -34,35 +100,10 @@ public sealed partial class MainWindow
     }
 
     /// <summary>A legacy whole-screen JPEG replaces the shown picture.</summary>
-    private void OnScreenReceived(byte[] jpeg) => Dispatcher.UIThread.Post(() =>
-    {
-        Bitmap bitmap;
-        try
-        {
-            using var stream = new MemoryStream(jpeg);
-            bitmap = new Bitmap(stream);
-        }
-        catch (Exception error)
-        {
-            Trace.WriteLine("alreDex Avalonia screen frame could not be decoded: " + error.Message);
-            return;
-        }
+    private void OnScreenReceived(byte[] jpeg) => Dispatcher.UIThread.Post(() => ShowScreenKeyFrame(jpeg));
 
-        var previous = _currentBitmap;
-        _currentBitmap = bitmap;
-        _currentJpegBytes = jpeg;
-        _screenBaselineValid = true;
-        _remoteImage.Source = bitmap;
-        _remoteImage.IsVisible = true;
-        previous?.Dispose();
-        UpdateUiState();
-    });
-
-    private void OnConnectionLost(Exception error) => Dispatcher.UIThread.Post(() =>
-    {
-        SetStatus("The connection to the server was lost: " + error.Message, true);
-        UpdateUiState();
-    });
+    private void OnConnectionLost(Exception error) => Dispatcher.UIThread.Post(async () =>
+        await EndSessionAsync("The connection to the server was lost: " + error.Message, true));
 
     private void OnAudioStatusChanged(string message, bool isError) => Dispatcher.UIThread.Post(() => SetStatus(message, isError));
 
@@ -130,18 +171,21 @@ public sealed partial class MainWindow
             _fileTransferProgress.Value = 0;
     });
 
-    /// <summary>Sends one message to the room; a failure is shown in the status line.</summary>
-    private async Task SendMessageAsync(RalbeZo message)
+    /// <summary>Sends one message to the room under this client's name; a failure is shown in the status line.</summary>
+    private async Task<bool> SendMessageAsync(RalbeZo message)
     {
         message.ClientId = _connection.ClientId;
         message.RoomId = _lastRoomId;
+        message.DisplayName ??= OwnName;
         try
         {
             await _connection.SendDtoAsync(message);
+            return true;
         }
         catch (Exception error)
         {
             SetStatus($"{message.Action} could not be sent: {error.Message}", true);
+            return false;
         }
     }
 

@@ -212,6 +212,10 @@ namespace GalreLor.Linux
             // Without cancelling, the window would close before the awaited save and disposal
             // below had finished.
             e.Cancel = true;
+            if (!await ConfirmChatExportBeforeClosingAsync())
+            {
+                return;
+            }
             // Best effort: a failed save must not prevent the window from closing.
             try
             {
@@ -267,7 +271,9 @@ namespace GalreLor.Linux
         {
             try
             {
-                var screen = Screens.Primary?.Bounds ?? default;
+                // The shared picture is the whole X screen (x11grab), so positions are fractions of
+                // all monitors together; Screens.Primary is null where no monitor is marked primary.
+                var screen = Screens.All.Select(monitor => monitor.Bounds).Aggregate(default(PixelRect), (all, next) => all.Union(next));
                 await _inputInjection.InjectAsync(message, screen.Width, screen.Height);
             }
             catch (Exception error)
@@ -572,9 +578,10 @@ namespace GalreLor.Linux
 
                 _screenViewDragging = true;
                 // Capturing the pointer keeps the drag going when the pointer leaves the surface;
-                // the cursor shows the one axis the view can pan along.
+                // the cursor shows the one axis the view can pan along: a picture filling the
+                // height (Vertical) pans left and right.
                 e.Pointer.Capture(_screenSurface);
-                _screenSurface.Cursor = new Cursor(_screenViewport.Layout.Axis == ScreenPanAxis.Horizontal ? StandardCursorType.SizeWestEast : StandardCursorType.SizeNorthSouth);
+                _screenSurface.Cursor = new Cursor(_screenViewport.Layout.Axis == ScreenPanAxis.Vertical ? StandardCursorType.SizeWestEast : StandardCursorType.SizeNorthSouth);
             }
 
             // Panning uses the step since the last move, not the distance from the press point, so
@@ -583,6 +590,48 @@ namespace GalreLor.Linux
             _screenViewDragLastPoint = current;
             ApplyManualScreenViewPan(_screenViewport.PanByDrag(delta.X, delta.Y));
             e.Handled = true;
+        }
+
+        /// <summary>
+        /// True when the press that ends here was a drag, so its release is no click. The end
+        /// time is kept so a click arriving right after the drag can be told apart.
+        /// </summary>
+        private bool EndScreenViewDrag()
+        {
+            var wasDragging = _screenViewDragging;
+            _screenViewDragPressPoint = null;
+            if (!wasDragging)
+            {
+                return false;
+            }
+
+            _screenViewDragging = false;
+            _screenViewLastDragEndTicks = Environment.TickCount64;
+            // While the remote screen is controlled, its cursor shape is left alone.
+            if (!_remoteControlActive)
+            {
+                _screenSurface.Cursor = null;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// In fill mode the wheel pans over the band, and over the picture unless the remote
+        /// screen is controlled (then the wheel belongs to it). Scrolling down moves the view
+        /// down or right by ScreenViewWheelStep per notch.
+        /// </summary>
+        private bool TryPanScreenViewByWheel(PointerWheelEventArgs e)
+        {
+            var layout = _screenViewport.Layout;
+            var position = e.GetPosition(_screenContent);
+            if (!layout.IsFilled || !_screenViewBand.IsVisible
+                || (!layout.Band.Contains(position.X, position.Y) && (_remoteControlActive || !layout.VisibleImage.Contains(position.X, position.Y))))
+            {
+                return false;
+            }
+
+            ApplyManualScreenViewPan(_screenViewport.PanByScroll(-e.Delta.Y * ScreenViewWheelStep));
+            return true;
         }
     }
 }

@@ -12,4 +12,6 @@ internal sealed class TranslatableChatLine(TextBlock text, string author, string
     public string Author { get; } = author;
     public string Original { get; } = original;
     public string? Translation { get; set; }
+    /// <summary>Where the line sits in the chat export, so a translation replaces its entry.</summary>
+    public int ExportIndex { get; init; }
 }

@@ -5,8 +5,18 @@ namespace GalreLor.Linux.Platform;
 /// <summary>Picks the remote-input backend for this session.</summary>
 internal static class RemoteInputServiceFactory
 {
-    public static IRemoteInputService Create() =>
-        new UnavailableRemoteInputService("Remote input cannot be injected on this desktop yet.");
+    /// <summary>
+    /// xdotool (Debian package xdotool) injects into the X11 display of this session; without a
+    /// display or without the tool, control cannot be handed over.
+    /// </summary>
+    public static IRemoteInputService Create()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            return new UnavailableRemoteInputService("Remote input needs an X11 display; DISPLAY is not set.");
+        return ExecutableLocator.Find("xdotool") is { } xdotool
+            ? new XdotoolRemoteInputService(xdotool)
+            : new UnavailableRemoteInputService("Remote input needs xdotool (Debian package xdotool).");
+    }
 }
 
 /// <summary>

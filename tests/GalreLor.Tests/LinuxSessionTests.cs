@@ -1,0 +1,126 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using GalreLor.Core.Configuration;
+using GalreLor.Core.Connection;
+using GalreLor.Linux;
+using GalreLor.Stubs;
+using Xunit;
+
+namespace GalreLor.Tests;
+
+/// <summary>The Linux main window's session jobs, driven through its controls against the relay stand-in.</summary>
+[Collection("Relay")]
+public sealed class LinuxSessionTests
+{
+    private const string RoomId = "123456789";
+
+    public LinuxSessionTests() => AlreDexConnection.InsecureConnectionMode = true;
+
+    [AvaloniaFact]
+    public async Task Two_windows_join_one_room_and_a_chat_typed_in_one_appears_in_the_other()
+    {
+        await using var server = StartServer();
+        var ana = await JoinAsync(server, "Ana", "");
+        var ben = await JoinAsync(server, "Ben", "");
+        await WaitUntilAsync(() => HasText(ana, "Ben") && HasText(ben, "Ana"));
+        Assert.True(HasText(ana, "Room 123 456 789 · 2 in the room"));
+
+        var chat = ana.GetVisualDescendants().OfType<TextBox>().Single(box => box.Watermark == "Write a message");
+        chat.Focus();
+        ana.KeyTextInput("hello");
+        ana.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+
+        await WaitUntilAsync(() => HasText(ben, "Ana: hello"));
+        Assert.True(HasText(ana, "Ana (me): hello"));
+        Assert.Equal("", chat.Text);
+        await DisposeAsync(ana, ben);
+    }
+
+    [AvaloniaFact]
+    public async Task A_wrong_pin_shows_its_refusal_and_leaves_the_window_outside()
+    {
+        await using var server = StartServer();
+        var ana = await JoinAsync(server, "Ana", "1234");
+        await WaitUntilAsync(() => HasText(ana, "Room 123 456 789 · 1 in the room"));
+
+        var ben = await JoinAsync(server, "Ben", "9999");
+        await WaitUntilAsync(() => ben.OwnedWindows.Count == 1);
+        Assert.Equal("Room PIN", ben.OwnedWindows[0].Title);
+        Assert.True(HasText(ben.OwnedWindows[0], "The PIN for this room is not correct."));
+        Assert.True(HasText(ben, "Not connected"));
+        Assert.True(HasText(ana, "No other participants in the room."));
+        await DisposeAsync(ana, ben);
+    }
+
+    [AvaloniaFact]
+    public async Task A_kick_by_the_owner_removes_the_other()
+    {
+        await using var server = StartServer();
+        var ana = await JoinAsync(server, "Ana", "");
+        var ben = await JoinAsync(server, "Ben", "");
+        await WaitUntilAsync(() => HasText(ana, "Ben") && HasText(ben, "Ana"));
+        // Only the owner's rows carry the kick button.
+        Assert.Empty(KickButtons(ben));
+
+        Click(KickButtons(ana).Single());
+        await WaitUntilAsync(() => ana.OwnedWindows.Count == 1);
+        Click(ana.OwnedWindows[0].GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Yes")));
+
+        await WaitUntilAsync(() => ben.OwnedWindows.Count == 1 && HasText(ana, "No other participants in the room."));
+        Assert.Equal("Removed from room", ben.OwnedWindows[0].Title);
+        Assert.True(HasText(ben, "Not connected"));
+        Assert.True(HasText(ana, "Room 123 456 789 · 1 in the room"));
+        await DisposeAsync(ana, ben);
+    }
+
+    private static RelayServer StartServer()
+    {
+        var server = new RelayServer(0, 0, null);
+        server.Start();
+        return server;
+    }
+
+    /// <summary>A window with its own settings folder (server, name, room) that presses Join with the PIN.</summary>
+    private static async Task<MainWindow> JoinAsync(RelayServer server, string name, string pin)
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("galrelor-config-").FullName);
+        await new SettingsStore().SaveAsync(new ClientSettings
+        {
+            ServerHost = "127.0.0.1",
+            MainPort = server.MainPort,
+            AudioPort = server.AudioPort,
+            DisplayName = name,
+            RoomId = RoomId
+        });
+        var window = new MainWindow();
+        window.Show();
+        window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Watermark == "PIN").Text = pin;
+        Click(window.GetVisualDescendants().OfType<Button>().Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Join")));
+        return window;
+    }
+
+    private static IEnumerable<Button> KickButtons(Window window) =>
+        window.GetVisualDescendants().OfType<Button>().Where(button => ToolTip.GetTip(button) as string == "Remove this participant from the room for about 1 hour.");
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static bool HasText(Window window, string text) =>
+        window.GetVisualDescendants().OfType<TextBlock>().Any(block => block.IsEffectivelyVisible && block.Text == text);
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    private static async Task DisposeAsync(params MainWindow[] windows)
+    {
+        foreach (var window in windows)
+            await window.DisposeAsync();
+    }
+}

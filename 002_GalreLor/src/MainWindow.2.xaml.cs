@@ -837,12 +837,7 @@ public partial class MainWindow : Window
         if (response.StatusCode != System.Net.HttpStatusCode.OK)
             throw new HttpRequestException($"The update server returned HTTP {(int)response.StatusCode}.");
 
-        // One byte more than the limit is read, so an oversized manifest is refused by the
-        // verification instead of being cut to a valid length.
-        await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
-        var buffer = new byte[UpdateManifestSecurity.MaximumManifestBytes + 1];
-        int length = await input.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, timeout.Token);
-        string json = System.Text.Encoding.UTF8.GetString(buffer, 0, length);
+        string json = await ReadLimitedUtf8Async(response.Content, UpdateManifestSecurity.MaximumManifestBytes, timeout.Token);
 
         Uri download = portable ? PortableDistribution.DownloadUri : UPDATE_SETUP_URI;
         UpdateManifest manifest = UpdateManifestSecurity.ParseAndVerifyPinned(

@@ -467,6 +467,7 @@ namespace GalreLor
 
             if (!showPlaceholder)
             {
+                remoteControlHint.Visibility = Visibility.Collapsed;
                 return;
             }
 

@@ -77,6 +77,33 @@ public sealed class LinuxSessionTests
         await DisposeAsync(ana, ben);
     }
 
+    /// <summary>Only one participant controls the shared screen: handing it on takes it from the previous one.</summary>
+    [AvaloniaFact]
+    public async Task Handing_control_to_another_participant_takes_it_from_the_previous_one()
+    {
+        await using var server = StartServer();
+        var ana = await JoinAsync(server, "Ana", "");
+        var ben = await JoinAsync(server, "Ben", "");
+        var cy = await JoinAsync(server, "Cy", "");
+        await WaitUntilAsync(() => HasText(ana, "Room 123 456 789 · 3 in the room"));
+        Click(ana.GetVisualDescendants().OfType<Button>().Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Share screen")));
+        await WaitUntilAsync(() => HasText(ana, "Stop sharing") && Logged(ben, "Ana started sharing the screen.") && Logged(cy, "Ana started sharing the screen."));
+
+        Click(ControlButton(ana, "Ben"));
+        await WaitUntilAsync(() => Logged(ben, "Ana gave you control of the shared screen. Click into it to use it."));
+        Click(ControlButton(ana, "Cy"));
+
+        await WaitUntilAsync(() => Logged(ben, "Ana took back the control of the shared screen.") && Logged(cy, "Ana gave you control of the shared screen. Click into it to use it."));
+        await DisposeAsync(ana, ben, cy);
+    }
+
+    /// <summary>The hand-over button in the participant row of <paramref name="name"/>.</summary>
+    private static Button ControlButton(Window window, string name) =>
+        window.GetVisualDescendants().OfType<Grid>().Where(row => row.Children.OfType<TextBlock>().Any(text => text.Text == name))
+            .SelectMany(row => row.Children.OfType<Button>()).Single(button => ToolTip.GetTip(button) is string tip && tip.Contains("control"));
+
+    private static bool Logged(MainWindow window, string message) => window.LogEntries.Any(entry => entry.EndsWith(" " + message, StringComparison.Ordinal));
+
     private static RelayServer StartServer()
     {
         var server = new RelayServer(0, 0, null);

@@ -61,6 +61,9 @@ internal sealed class CameraTileControls
 
     private void OnParticipantChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // The tile shows no level meter; the level changes many times a second while someone speaks.
+        if (e.PropertyName == nameof(ParticipantVideoModel.AudioLevel))
+            return;
         if (Interlocked.Exchange(ref _refreshQueued, 1) == 0)
             Dispatcher.UIThread.Post(Refresh);
     }

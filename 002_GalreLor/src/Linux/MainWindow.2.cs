@@ -336,7 +336,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     {
         // The display name is passed as a lambda, not a value. _settings is replaced when settings
         // load, and the lambda reads the current object each time it runs.
-        _fileTransfers = new FileTransferService(_connection, () => _settings.DisplayName, null);
+        _fileTransfers = new FileTransferService(_connection, () => OwnName, null);
         // Assigned here rather than inline because the Tick handler is wired straight after. It
         // ticks once per second, so the countdown text changes in whole seconds.
         _roomCountdownTimer = new DispatcherTimer
@@ -375,8 +375,6 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
         _audio.MicrophoneLevelMeasured += rms => _mediaCoordinator?.ReportAudioLevel(_connection.ClientId, rms);
         _audioLevelTimer.Tick += OnAudioLevelTick;
         Closing += OnClosing;
-        KeyDown += OnWindowKeyDown;
-        KeyUp += OnWindowKeyUp;
         Opened += OnOpened;
         LoadSettingsAsync();
         // Runs after every control exists and every handler is attached, so the first state pass

@@ -36,15 +36,8 @@ public sealed partial class MainWindow
         _chatMenuFlyout.Hide();
         if (!_connection.IsConnected || _fileTransfers.IsSending)
             return;
-        if (_isDemoRoom)
-        {
-            const string featureLine = "Sending and receiving files is available with a licence.";
-            if (_shownDemoNotices.Add("file-transfer"))
-                await MessageDialogWindow.ShowLicenceRequiredAsync(this, featureLine, _licenseInfoUrl, BuildDemoSummary());
-            else
-                ShowToast(featureLine);
+        if (BlockedByDemoMode("file-transfer", "Sending and receiving files is available with a licence."))
             return;
-        }
 
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Select file(s)", AllowMultiple = true });
         var paths = files.Select(file => file.TryGetLocalPath()).OfType<string>().ToList();

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -11,7 +10,7 @@ using Path = Avalonia.Controls.Shapes.Path;
 namespace GalreLor.Linux;
 
 /// <summary>
-/// Handlers of the connection, audio, file-transfer and keyboard events and of the buttons in
+/// Handlers of the connection, audio and file-transfer events and of the buttons in
 /// the participant rows. Connection events arrive on background threads and are posted to the
 /// UI thread.
 /// </summary>
@@ -123,19 +122,6 @@ public sealed partial class MainWindow
         }
     }
 
-    /// <summary>Keys belong to the remote screen only while this user controls it.</summary>
-    private void OnWindowKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (!_remoteControlActive)
-            return;
-    }
-
-    private void OnWindowKeyUp(object? sender, KeyEventArgs e)
-    {
-        if (!_remoteControlActive)
-            return;
-    }
-
     private void OnFileTransferProgress(string fileName, double percent) => Dispatcher.UIThread.Post(() =>
     {
         _fileTransferPanel.IsVisible = true;
@@ -197,10 +183,14 @@ public sealed partial class MainWindow
         _remoteControlChangeInProgress = true;
         try
         {
-            var revoke = id == _remoteControllerId;
+            var previous = _remoteControllerId;
+            var revoke = id == previous;
+            // Only one participant holds control: handing it on takes it from the previous one first.
+            if (!revoke && previous != Guid.Empty)
+                await SendMessageAsync(new RalbeZo { Action = "RC_REVOKE", TargetClientId = previous });
             await SendMessageAsync(new RalbeZo { Action = revoke ? "RC_REVOKE" : "RC_GRANT", TargetClientId = id });
             _remoteControllerId = revoke ? Guid.Empty : id;
-            if (revoke)
+            if (previous != Guid.Empty)
                 await ReleaseInjectedInputAsync();
         }
         finally

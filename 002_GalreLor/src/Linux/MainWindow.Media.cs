@@ -25,8 +25,8 @@ public sealed partial class MainWindow
     {
         _shareButton.Click += async (_, _) => await ToggleScreenShareAsync();
         _shareCameraButton.Click += async (_, _) => await ToggleCameraAsync();
-        _screenshotButton.Click += async (_, _) => await SaveScreenshotAsync();
-        _miniScreenshotButton.Click += async (_, _) => await SaveScreenshotAsync();
+        _screenshotButton.Click += (_, _) => SaveScreenshot();
+        _miniScreenshotButton.Click += (_, _) => SaveScreenshot();
         _fullScreenButton.Click += (_, _) => SetFullScreen(!_isFullScreen);
         _miniRestoreButton.Click += (_, _) => SetFullScreen(false);
         _sidebarToggleButton.Click += (_, _) => SetSidebarCollapsed(!_sidebarCollapsed);
@@ -337,17 +337,10 @@ public sealed partial class MainWindow
     /// Saves the shown screen as a PNG in Pictures/Screenshots/GalreLor, named after the sharer and
     /// the time. Demo rooms offer no screenshots: the first try shows the licence dialog.
     /// </summary>
-    private async Task SaveScreenshotAsync()
+    private void SaveScreenshot()
     {
-        if (_isDemoRoom)
-        {
-            const string featureLine = "Saving screenshots of the shared screen is available with a licence.";
-            if (_shownDemoNotices.Add("screenshot"))
-                await MessageDialogWindow.ShowLicenceRequiredAsync(this, featureLine, _licenseInfoUrl, BuildDemoSummary());
-            else
-                ShowToast(featureLine);
+        if (BlockedByDemoMode("screenshot", "Saving screenshots of the shared screen is available with a licence."))
             return;
-        }
         if (_currentBitmap is not { } picture)
         {
             SetStatus("No shared screen to save.", true);

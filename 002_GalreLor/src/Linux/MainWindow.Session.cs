@@ -35,7 +35,7 @@ public sealed partial class MainWindow
     /// <summary>The coordinator exists and nothing is received yet: subscribe and start it (media).</summary>
     partial void OnMediaCoordinatorCreated();
 
-    /// <summary>The room was entered and messages flow: audio channel, file service (remote control).</summary>
+    /// <summary>The room was entered, just before messages flow: audio channel, file service (remote control).</summary>
     partial void OnSessionReady(RalbeZo ready);
 
     /// <summary>The session ends, before the coordinator and the connection go: stop audio, cancel files, release input.</summary>
@@ -255,8 +255,9 @@ public sealed partial class MainWindow
         _mediaCoordinator = new RoomMediaCoordinator(_mediaTransport, _connection.ClientId, OwnName, null, null, null);
         _mediaCoordinator.SetLocalLanguage(_settings.SpokenLanguage);
         OnMediaCoordinatorCreated();
-        _connection.StartReceiving();
+        // Before anything is received, so a demo room's file block is in force for the first packet.
         OnSessionReady(ready);
+        _connection.StartReceiving();
 
         _settings.RecentRoomIds.Remove(roomId);
         _settings.RecentRoomIds.Insert(0, roomId);

@@ -571,7 +571,7 @@ namespace GalreLor.Linux
             {
                 var travel = current - press;
                 // Movement under 4 pixels from the press point still counts as a click, not a pan.
-                if (Math.Sqrt((travel.X * travel.X) + (travel.Y * travel.Y)) < 4d)
+                if (Math.Sqrt((travel.X * travel.X) + (travel.Y * travel.Y)) < ScreenViewDragThreshold)
                 {
                     return;
                 }

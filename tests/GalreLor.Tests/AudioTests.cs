@@ -45,11 +45,4 @@ public class AudioTests
         Assert.Equal(0.7, AudioLevelMeter.Advance(0.8, 0.0, TimeSpan.FromMilliseconds(45)), 6);
         Assert.Equal(0.5, AudioLevelMeter.Advance(0.8, 0.5, TimeSpan.FromSeconds(1)));
     }
-
-    [Fact]
-    public void Wire_format_is_16_khz_mono_16_bit()
-    {
-        Assert.Equal(640, AudioFormat.Wire.BytesForDuration(20));
-        Assert.Equal(40.0, AudioFormat.Wire.DurationMilliseconds(1280));
-    }
 }

@@ -8,26 +8,9 @@ using Xunit;
 namespace GalreLor.Tests;
 
 /// <summary>Files between two members of a room on the relay stand-in, over plain TCP.</summary>
-[Collection("Relay")]
-public sealed class FileTransferServiceTests : IAsyncLifetime
+public sealed class FileTransferServiceTests : RelayStandInTest
 {
     private const string RoomId = "555666777";
-    private readonly RelayServer _server = new(0, 0, null);
-    private readonly List<IAsyncDisposable> _disposables = [];
-
-    public Task InitializeAsync()
-    {
-        AlreDexConnection.InsecureConnectionMode = true;
-        _server.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        for (var index = _disposables.Count - 1; index >= 0; index--)
-            await _disposables[index].DisposeAsync();
-        await _server.DisposeAsync();
-    }
 
     [Fact]
     public async Task A_sent_file_is_saved_whole_in_the_receivers_download_folder()
@@ -80,8 +63,8 @@ public sealed class FileTransferServiceTests : IAsyncLifetime
     public async Task A_file_whose_checksum_does_not_match_is_dropped_and_its_sender_told()
     {
         var sender = new AlreDexConnection();
-        _disposables.Add(sender);
-        await sender.ConnectAsync("127.0.0.1", _server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = "Ana" });
+        Disposables.Add(sender);
+        await sender.ConnectAsync("127.0.0.1", Server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = "Ana" });
         var cancels = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         sender.FileTransferPacketReceived += packet => cancels.TrySetResult(packet);
         sender.StartReceiving();
@@ -106,12 +89,12 @@ public sealed class FileTransferServiceTests : IAsyncLifetime
     private async Task<(FileTransferService Files, string Downloads)> JoinAsync(string name)
     {
         var connection = new AlreDexConnection();
-        _disposables.Add(connection);
-        var reply = await connection.ConnectAsync("127.0.0.1", _server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = name });
+        Disposables.Add(connection);
+        var reply = await connection.ConnectAsync("127.0.0.1", Server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = name });
         Assert.Equal("READY", reply.Action);
         var downloads = Path.Combine(Path.GetTempPath(), "galrelor-downloads-" + Guid.NewGuid().ToString("N"));
         var files = new FileTransferService(connection, () => name, downloads);
-        _disposables.Add(files);
+        Disposables.Add(files);
         connection.StartReceiving();
         return (files, downloads);
     }

@@ -12,27 +12,10 @@ namespace GalreLor.Tests;
 /// The Linux client's remote input with a stand-in xdotool that writes down its arguments, and its
 /// audio on a PipeWire of its own with a null sink and source in place of sound hardware.
 /// </summary>
-[Collection("Relay")]
-public sealed class LinuxControlTests : IAsyncLifetime
+public sealed class LinuxControlTests : RelayStandInTest
 {
     private const string RoomId = "321321321";
-    private readonly RelayServer _server = new(0, 0, null);
-    private readonly List<IAsyncDisposable> _disposables = [];
     private readonly DirectoryInfo _tools = Directory.CreateTempSubdirectory("galrelor-tools-");
-
-    public Task InitializeAsync()
-    {
-        AlreDexConnection.InsecureConnectionMode = true;
-        _server.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        for (var index = _disposables.Count - 1; index >= 0; index--)
-            await _disposables[index].DisposeAsync();
-        await _server.DisposeAsync();
-    }
 
     private string WriteTool(string name, string script)
     {
@@ -91,12 +74,12 @@ public sealed class LinuxControlTests : IAsyncLifetime
     private async Task<(AlreDexConnection Connection, PipeWireAudioService Audio)> JoinAsync(string name)
     {
         var connection = new AlreDexConnection();
-        _disposables.Add(connection);
-        var ready = await connection.ConnectAsync("127.0.0.1", _server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = name });
+        Disposables.Add(connection);
+        var ready = await connection.ConnectAsync("127.0.0.1", Server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = name });
         connection.StartReceiving();
         var audio = new PipeWireAudioService();
-        _disposables.Add(audio);
-        await audio.ConnectAsync("127.0.0.1", _server.AudioPort, RoomId, connection.ClientId, name, "", "", ready.AudioSessionToken);
+        Disposables.Add(audio);
+        await audio.ConnectAsync("127.0.0.1", Server.AudioPort, RoomId, connection.ClientId, name, "", "", ready.AudioSessionToken);
         return (connection, audio);
     }
 

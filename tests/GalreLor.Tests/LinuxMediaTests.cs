@@ -23,26 +23,12 @@ namespace GalreLor.Tests;
 /// The Linux client's screen and camera sharing, headless windows against the relay stand-in: the
 /// X11 screen capture needs DISPLAY (as under xvfb-run), the camera is ffmpeg's test source.
 /// </summary>
-[Collection("Relay")]
-public sealed class LinuxMediaTests : IAsyncLifetime
+public sealed class LinuxMediaTests : RelayStandInTest
 {
     private const string RoomId = "987654321";
-    private readonly RelayServer _server = new(0, 0, null);
-    private readonly List<IAsyncDisposable> _disposables = [];
 
-    public Task InitializeAsync()
-    {
-        AlreDexConnection.InsecureConnectionMode = true;
-        _server.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        foreach (var disposable in _disposables)
-            await Dispatcher.UIThread.InvokeAsync(() => disposable.DisposeAsync().AsTask());
-        await _server.DisposeAsync();
-    }
+    protected override Task DisposeOneAsync(IAsyncDisposable disposable)
+        => Dispatcher.UIThread.InvokeAsync(() => disposable.DisposeAsync().AsTask());
 
     [AvaloniaFact]
     public async Task One_window_shares_its_screen_and_the_other_shows_it_with_the_cursor_and_sends_its_camera()
@@ -128,8 +114,8 @@ public sealed class LinuxMediaTests : IAsyncLifetime
         File.WriteAllText(System.IO.Path.Combine(config, "GalreLor", "settings.json"), JsonSerializer.Serialize(new ClientSettings
         {
             ServerHost = "127.0.0.1",
-            MainPort = _server.MainPort,
-            AudioPort = _server.AudioPort,
+            MainPort = Server.MainPort,
+            AudioPort = Server.AudioPort,
             CameraDeviceName = "testsrc",
             RoomId = RoomId
         }));
@@ -137,7 +123,7 @@ public sealed class LinuxMediaTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         var window = new MainWindow();
         window.Show();
-        _disposables.Add(window);
+        Disposables.Add(window);
         return window;
     }
 
@@ -153,11 +139,11 @@ public sealed class LinuxMediaTests : IAsyncLifetime
     private async Task<RoomMediaCoordinator> JoinSharerAsync(PaintedScreen screen)
     {
         var connection = new AlreDexConnection();
-        _disposables.Add(connection);
-        Assert.Equal("READY", (await connection.ConnectAsync("127.0.0.1", _server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = "Ana" })).Action);
+        Disposables.Add(connection);
+        Assert.Equal("READY", (await connection.ConnectAsync("127.0.0.1", Server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = "Ana" })).Action);
         var transport = new AlreDexConnectionMediaTransport(connection);
         var coordinator = new RoomMediaCoordinator(transport, connection.ClientId, "Ana", null, screen, null);
-        _disposables.Add(coordinator);
+        Disposables.Add(coordinator);
         connection.StartReceiving();
         await coordinator.StartAsync();
         return coordinator;

@@ -7,29 +7,9 @@ using Xunit;
 namespace GalreLor.Tests;
 
 /// <summary>The connection classes against the relay stand-in on free loopback ports, over plain TCP.</summary>
-/// <remarks>Every test class that connects joins the "Relay" collection: the insecure mode is static.</remarks>
-[Collection("Relay")]
-public sealed class RelayConnectionTests : IAsyncLifetime
+public sealed class RelayConnectionTests : RelayStandInTest
 {
     private const string RoomId = "123456789";
-    private readonly RelayServer _server = new(0, 0, null);
-    private readonly List<IAsyncDisposable> _connections = [];
-
-    public Task InitializeAsync()
-    {
-        AlreDexConnection.InsecureConnectionMode = true;
-        _server.Start();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync()
-    {
-        foreach (IAsyncDisposable connection in _connections)
-        {
-            await connection.DisposeAsync();
-        }
-        await _server.DisposeAsync();
-    }
 
     [Fact]
     public async Task Two_clients_join_one_room_see_each_other_and_hear_of_a_leave()
@@ -126,11 +106,11 @@ public sealed class RelayConnectionTests : IAsyncLifetime
         var (ben, _, benReady) = await JoinAsync("Ben");
         var anaAudio = new AlreDexAudioConnection();
         var benAudio = new AlreDexAudioConnection();
-        _connections.AddRange([anaAudio, benAudio]);
+        Disposables.AddRange([anaAudio, benAudio]);
         var received = new TaskCompletionSource<(Guid, byte[])>(TaskCreationOptions.RunContinuationsAsynchronously);
         benAudio.AudioReceived += (speaker, pcm) => received.TrySetResult((speaker, pcm));
-        await anaAudio.ConnectAsync("127.0.0.1", _server.AudioPort, RoomId, ana.ClientId, "Ana", anaReady.AudioSessionToken);
-        await benAudio.ConnectAsync("127.0.0.1", _server.AudioPort, RoomId, ben.ClientId, "Ben", benReady.AudioSessionToken);
+        await anaAudio.ConnectAsync("127.0.0.1", Server.AudioPort, RoomId, ana.ClientId, "Ana", anaReady.AudioSessionToken);
+        await benAudio.ConnectAsync("127.0.0.1", Server.AudioPort, RoomId, ben.ClientId, "Ben", benReady.AudioSessionToken);
         byte[] pcm = Enumerable.Range(0, 1280).Select(i => (byte)(i * 7)).ToArray();
 
         await anaAudio.SendPcmAsync(pcm);
@@ -145,10 +125,10 @@ public sealed class RelayConnectionTests : IAsyncLifetime
     {
         var (ana, _, _) = await JoinAsync("Ana");
         var audio = new AlreDexAudioConnection();
-        _connections.Add(audio);
+        Disposables.Add(audio);
 
         await Assert.ThrowsAsync<IOException>(() =>
-            audio.ConnectAsync("127.0.0.1", _server.AudioPort, RoomId, ana.ClientId, "Ana", "wrong token"));
+            audio.ConnectAsync("127.0.0.1", Server.AudioPort, RoomId, ana.ClientId, "Ana", "wrong token"));
         Assert.False(audio.IsConnected);
     }
 
@@ -170,7 +150,7 @@ public sealed class RelayConnectionTests : IAsyncLifetime
         try
         {
             var connection = new AlreDexConnection();
-            _connections.Add(connection);
+            Disposables.Add(connection);
             var reply = await connection.ConnectAsync("localhost", server.MainPort, new RalbeZo { RoomId = RoomId, DisplayName = "Ana" });
             Assert.Equal("READY", reply.Action);
         }
@@ -184,10 +164,10 @@ public sealed class RelayConnectionTests : IAsyncLifetime
     private async Task<(AlreDexConnection Connection, ChannelReader<RalbeZo> Messages, RalbeZo Reply)> JoinAsync(string name, string? pin = null)
     {
         var connection = new AlreDexConnection();
-        _connections.Add(connection);
+        Disposables.Add(connection);
         var messages = Channel.CreateUnbounded<RalbeZo>();
         connection.MessageReceived += message => messages.Writer.TryWrite(message);
-        RalbeZo reply = await connection.ConnectAsync("127.0.0.1", _server.MainPort,
+        RalbeZo reply = await connection.ConnectAsync("127.0.0.1", Server.MainPort,
             new RalbeZo { RoomId = RoomId, RoomPin = pin, DisplayName = name, SpokenLanguage = "de" });
         if (reply.Action == "READY")
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -86,7 +87,7 @@ public sealed class LinuxSessionTests
         var ben = await JoinAsync(server, "Ben", "");
         var cy = await JoinAsync(server, "Cy", "");
         await WaitUntilAsync(() => HasText(ana, "Room 123 456 789 · 3 in the room"));
-        Click(ana.GetVisualDescendants().OfType<Button>().Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Share screen")));
+        Click(ButtonWithText(ana, "Share screen"));
         await WaitUntilAsync(() => HasText(ana, "Stop sharing") && Logged(ben, "Ana started sharing the screen.") && Logged(cy, "Ana started sharing the screen."));
 
         Click(ControlButton(ana, "Ben"));
@@ -95,6 +96,46 @@ public sealed class LinuxSessionTests
 
         await WaitUntilAsync(() => Logged(ben, "Ana took back the control of the shared screen.") && Logged(cy, "Ana gave you control of the shared screen. Click into it to use it."));
         await DisposeAsync(ana, ben, cy);
+    }
+
+    /// <summary>
+    /// Text another program put on the controller's clipboard, pasted with Ctrl+V on the shared
+    /// screen, goes onto the sharer's clipboard and is pasted there with the sharer's own Ctrl+V
+    /// (a stand-in xdotool that writes down its arguments and the clipboard). The controller's
+    /// clipboard serves its text once only, so the text the sharer's Ctrl+V finds was put there by
+    /// the sharer.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Text_another_program_put_on_the_controllers_clipboard_is_pasted_on_the_shared_screen()
+    {
+        var tools = Directory.CreateTempSubdirectory("galrelor-tools-").FullName;
+        var log = Path.Combine(tools, "xdotool.log");
+        File.WriteAllText(Path.Combine(tools, "xdotool"), $"#!/bin/sh\necho \"$* $(xclip -o -selection clipboard)\" >> '{log}'\n");
+        File.SetUnixFileMode(Path.Combine(tools, "xdotool"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        await using var server = StartServer();
+        Environment.SetEnvironmentVariable("PATH", tools + ":" + path);
+        var ana = await JoinAsync(server, "Ana", "");
+        Environment.SetEnvironmentVariable("PATH", path);
+        var ben = await JoinAsync(server, "Ben", "");
+        await WaitUntilAsync(() => HasText(ana, "Room 123 456 789 · 2 in the room"));
+        Click(ButtonWithText(ana, "Share screen"));
+        await WaitUntilAsync(() => Logged(ben, "Ana started sharing the screen."));
+        Click(ControlButton(ana, "Ben"));
+        await WaitUntilAsync(() => Logged(ben, "Ana gave you control of the shared screen. Click into it to use it."));
+        using (var xclip = Process.Start(new ProcessStartInfo("xclip", ["-i", "-loops", "1", "-selection", "clipboard"]) { RedirectStandardInput = true })!)
+        {
+            await xclip.StandardInput.WriteAsync("pasted-from-ben-777");
+            xclip.StandardInput.Close();
+            await xclip.WaitForExitAsync();
+        }
+
+        ben.GetVisualDescendants().OfType<Border>().Single(border => border.Focusable).Focus();
+        ben.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
+
+        await WaitUntilAsync(() => File.Exists(log));
+        Assert.Equal(["key ctrl+v pasted-from-ben-777"], await File.ReadAllLinesAsync(log));
+        await DisposeAsync(ana, ben);
     }
 
     /// <summary>The hand-over button in the participant row of <paramref name="name"/>.</summary>
@@ -126,9 +167,12 @@ public sealed class LinuxSessionTests
         var window = new MainWindow();
         window.Show();
         window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Watermark == "PIN").Text = pin;
-        Click(window.GetVisualDescendants().OfType<Button>().Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Join")));
+        Click(ButtonWithText(window, "Join"));
         return window;
     }
+
+    private static Button ButtonWithText(Window window, string text) =>
+        window.GetVisualDescendants().OfType<Button>().Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(block => block.Text == text));
 
     private static IEnumerable<Button> KickButtons(Window window) =>
         window.GetVisualDescendants().OfType<Button>().Where(button => ToolTip.GetTip(button) as string == "Remove this participant from the room for about 1 hour.");

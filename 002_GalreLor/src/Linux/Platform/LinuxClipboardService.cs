@@ -1,23 +1,58 @@
-using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Input.Platform;
-using Avalonia.Threading;
+using System.Diagnostics;
 
 namespace GalreLor.Linux.Platform;
 
 /// <summary>
-/// The desktop clipboard of this session (the X11 CLIPBOARD selection through Avalonia), read and
-/// written for a remote copy or paste. Calls may come from any thread; the clipboard is used on
-/// the UI thread.
+/// The desktop clipboard of this session (the X11 CLIPBOARD selection), read and written for a
+/// remote copy or paste with xclip. Avalonia's own X11 clipboard is not used here: its request for
+/// a selection that another program owns goes out only when something else flushes the X
+/// connection, so it often ends in its five-second wait with no text.
 /// </summary>
 internal sealed class LinuxClipboardService
 {
-    private static IClipboard Clipboard =>
-        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Clipboard
-        ?? throw new InvalidOperationException("No clipboard is available.");
+    private readonly string? _xclip = ExecutableLocator.Find("xclip");
 
     /// <summary>The clipboard's text; null when it holds none.</summary>
-    public Task<string?> GetTextAsync() => Dispatcher.UIThread.InvokeAsync(() => Clipboard.TryGetTextAsync());
+    public async Task<string?> GetTextAsync()
+    {
+        using var process = Start("-o");
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = await process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        if (process.ExitCode == 0)
+            return await output;
+        // xclip says "target ... not available" when the clipboard is empty or holds no text.
+        if (error.Contains("not available", StringComparison.Ordinal))
+            return null;
+        throw new IOException($"xclip exited with code {process.ExitCode}: {error.Trim()}");
+    }
 
-    public Task SetTextAsync(string text) => Dispatcher.UIThread.InvokeAsync(() => Clipboard.SetTextAsync(text));
+    /// <summary>
+    /// Puts the text on the clipboard. xclip goes on in the background and serves it until another
+    /// program takes the clipboard; only its first process is waited for.
+    /// </summary>
+    public async Task SetTextAsync(string text)
+    {
+        using var process = Start("-i");
+        await process.StandardInput.WriteAsync(text);
+        process.StandardInput.Close();
+        await process.WaitForExitAsync();
+        if (process.ExitCode != 0)
+            throw new IOException($"xclip exited with code {process.ExitCode}: {(await process.StandardError.ReadToEndAsync()).Trim()}");
+    }
+
+    private Process Start(string direction)
+    {
+        var startInfo = new ProcessStartInfo(_xclip ?? throw new InvalidOperationException("Remote copy and paste need xclip (Debian package xclip)."))
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = direction == "-i",
+            RedirectStandardOutput = direction == "-o",
+            RedirectStandardError = true,
+            CreateNoWindow = true
+        };
+        foreach (var argument in new[] { direction, "-selection", "clipboard" })
+            startInfo.ArgumentList.Add(argument);
+        return Process.Start(startInfo) ?? throw new InvalidOperationException("xclip could not be started.");
+    }
 }

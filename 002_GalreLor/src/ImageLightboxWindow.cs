@@ -8,7 +8,8 @@ using System.Windows.Media.Imaging;
 namespace GalreLor;
 
 /// <summary>
-/// Shows a chat image large, scaled to fit; a click or Escape closes it.
+/// Shows a chat image large, scaled to fit; a click that starts on it, or Escape, closes it. The
+/// button-up of the click that opened it, which lands here, does not.
 /// </summary>
 internal sealed class ImageLightboxWindow : Window
 {
@@ -29,7 +30,7 @@ internal sealed class ImageLightboxWindow : Window
         image.Freeze();
 
         Content = new Image { Source = image, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, Margin = new Thickness(8) };
-        MouseLeftButtonUp += (_, _) => Close();
+        MouseLeftButtonDown += (_, _) => Close();
         KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape)

@@ -290,11 +290,12 @@ public static class UpdateManifestSecurity
             return false;
         }
 
-        // Build must not be negative, so three or four parts are required. The
-        // round-trip comparison rejects non-canonical forms such as "01.2.3".
+        // Build and Revision must not be negative, so four parts are required. The
+        // round-trip comparison rejects non-canonical forms such as "01.2.3.4".
         if (manifest.Version.Length is <= 0 or > 64 ||
             !Version.TryParse(manifest.Version, out version) ||
             version.Build < 0 ||
+            version.Revision < 0 ||
             !string.Equals(manifest.Version, version.ToString(), StringComparison.Ordinal))
         {
             error = "The update manifest version is invalid.";

@@ -64,12 +64,12 @@ public class ProtocolTests
     {
         using var key = RSA.Create(3072);
         var sha = Convert.ToHexString(SHA256.HashData(new byte[] { 1, 2, 3 })).ToLowerInvariant();
-        var manifest = UpdateManifestSecurity.CreateSigned(new Version(1, 2, 3), "linux-x64", "GalreLor.tar.gz", 3, sha, key);
+        var manifest = UpdateManifestSecurity.CreateSigned(new Version(1, 2, 3, 4), "linux-x64", "GalreLor.tar.gz", 3, sha, key);
         var json = UpdateManifestSecurity.Serialize(manifest);
         var roundTrip = System.Text.Json.JsonSerializer.Deserialize<UpdateManifest>(json)!;
 
         Assert.True(UpdateManifestSecurity.TryVerify(roundTrip, key, "linux-x64", "GalreLor.tar.gz", out var version, out var error), error);
-        Assert.Equal(new Version(1, 2, 3), version);
+        Assert.Equal(new Version(1, 2, 3, 4), version);
         UpdateManifestSecurity.VerifyArtifact(roundTrip, 3, SHA256.HashData(new byte[] { 1, 2, 3 }));
         Assert.Throws<InvalidDataException>(() => UpdateManifestSecurity.VerifyArtifact(roundTrip, 3, SHA256.HashData(new byte[] { 1, 2, 4 })));
 
@@ -79,7 +79,7 @@ public class ProtocolTests
         using var otherKey = RSA.Create(3072);
         Assert.False(UpdateManifestSecurity.TryVerify(manifest, otherKey, "linux-x64", "GalreLor.tar.gz", out _, out _));
         using var weakKey = RSA.Create(2048);
-        Assert.Throws<System.Security.Cryptography.CryptographicException>(() => UpdateManifestSecurity.CreateSigned(new Version(1, 2, 3), "linux-x64", "a", 1, sha, weakKey));
+        Assert.Throws<System.Security.Cryptography.CryptographicException>(() => UpdateManifestSecurity.CreateSigned(new Version(1, 2, 3, 4), "linux-x64", "a", 1, sha, weakKey));
     }
 
     [Fact]

@@ -44,12 +44,18 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private readonly LinuxClipboardService _systemClipboard = new();
     /// <summary>
     /// Remote key codes currently held down. A set means a repeated key-down for the same key is
-    /// stored only once.
+    /// stored only once. A focus-loss release synthesizes a matching key-up for each one, avoiding
+    /// stuck Ctrl/Alt/Shift on the remote.
     /// </summary>
     private readonly HashSet<int> _pressedRemoteKeys = new();
+    /// <summary>
+    /// Participant ids whose microphone or speaker the room owner has muted. Membership is a set,
+    /// so repeated mute events for the same id have no further effect.
+    /// </summary>
     private readonly HashSet<Guid> _ownerMutedMicrophones = new();
     private readonly HashSet<Guid> _ownerMutedSpeakers = new();
     private readonly PipeWireAudioService _audio = new();
+    // name by controller id, from ParticipantJoined, so chat can say who sent remote input.
     private readonly Dictionary<Guid, string> _participantNames = new();
     private readonly Dictionary<Guid, string> _participantLanguages = new();
     /// <summary>
@@ -61,10 +67,13 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private readonly DispatcherTimer _typingIdleTimer = new();
     private readonly DispatcherTimer _remoteTypingExpiryTimer = new();
     /// <summary>
+    /// Time the last typing signal was sent. It is compared against TypingHeartbeatInterval to
+    /// throttle repeats.
     /// MinValue means no local typing signal has been sent yet, so the first comparison against it
     /// always finds it old.
     /// </summary>
     private DateTime _lastTypingSignalUtc = DateTime.MinValue;
+    // participants who have joined as web viewers; shown with a web badge in the list.
     private readonly HashSet<Guid> _webViewerParticipants = [];
     private readonly HashSet<Guid> _communicatingWebViewerParticipants = [];
     private ClientSettings _settings = new();
@@ -115,6 +124,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private readonly TextBlock _demoBadgeText = new();
     private readonly Panel _demoWatermark = new();
     private readonly TextBlock _demoWatermarkText = new();
+    // Translated captions overlaid on the viewer picture.
     private readonly Border _viewerCaptionBadge = new();
     private readonly TextBlock _viewerCaption = new();
     private readonly StackPanel _chatItems = new() { Spacing = 5 };
@@ -129,7 +139,9 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private readonly Button _sendChatButton = new();
     private readonly Button _sendFileButton = new();
     private readonly Button _saveChatButton = new();
+    // ----- Chat translation ------------------------------------------------------------------
     private readonly Button _translateChatButton = new();
+    // overflow (hamburger) menu in the chat input row; hosts copy-chat, copy-subtitles and send-file.
     private readonly Button _chatMenuButton = new();
     private readonly Flyout _chatMenuFlyout = new();
     /// <summary>
@@ -156,10 +168,12 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     /// Chat translation is on by default.
     /// </summary>
     private bool _translateChat = true;
+    // chat lines kept with their original text and author so translation can be toggled back.
     private readonly Dictionary<Guid, TranslatableChatLine> _translatableChatLines = [];
     /// <summary>
     /// Keeps the order in which translatable lines were added. The dictionary only gives lookup by
-    /// id.
+    /// id. The oldest ids come out first, which allows old lines to be trimmed in the order they
+    /// arrived.
     /// </summary>
     private readonly Queue<Guid> _translatableChatOrder = new();
     private readonly Button _cancelFileTransferButton = new();
@@ -169,6 +183,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private readonly StackPanel _participantItems = new() { Spacing = 7 };
     private readonly Image _remoteImage = new();
     /// <summary>
+    /// Placeholder logo shown over the viewer area when no remote screen frames are available.
     /// BuildIdleLogo must be static for the same reason as LoadSvgIcon: it runs in a field
     /// initializer.
     /// </summary>
@@ -183,6 +198,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
         IsVisible = false
     };
     private readonly Dictionary<Guid, CameraTileControls> _cameraTiles = [];
+    // Broadcast state placeholder; _broadcastViewerCountText holds the "N viewer(s)" line.
     private readonly Panel _broadcastPlaceholder = new()
     {
         IsVisible = false,
@@ -198,6 +214,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
         HorizontalAlignment = HorizontalAlignment.Center,
         Margin = new Thickness(0, 12, 0, 0)
     };
+    // Hint tooltip just above the remote-control toggle.
     private readonly Border _remoteControlHint = new();
     private readonly Border _recordingBanner = new();
     private readonly TextBlock _recordingBannerText = new();
@@ -240,6 +257,7 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private Guid _activePresenterId = Guid.Empty;
     private bool _demoModeEnabled;
     private bool _demoModeAvailable = true;
+    // The License page URL carried by the server's license status.
     private string _licenseInfoUrl = "https://vendor.example/remote/Lizenz.aspx";
     /// <summary>
     /// DateTime.MinValue means no connection time has been recorded.
@@ -256,12 +274,15 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private DateTime _roomCountdownStartedUtc = DateTime.MinValue;
     private int _roomDurationAnchorSeconds;
     /// <summary>
+    /// Demo notices already shown, keyed by text, so each is displayed at most once.
     /// Ordinal comparison, so notice keys must match exactly, including case, to count as already
     /// shown.
     /// </summary>
     private readonly HashSet<string> _shownDemoNotices = new(StringComparer.Ordinal);
     private string _currentSharerName = string.Empty;
     /// <summary>
+    /// Remote mouse buttons currently held. They are released on capture loss, the same way keys
+    /// are.
     /// Case-insensitive, so "Left" and "left" count as the same held button and a release in either
     /// spelling clears it.
     /// </summary>

@@ -62,17 +62,11 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     // Bright/dim greens for the mic level glyph.
     private static readonly Color MicrophoneLevelBright = Color.Parse("#7FFD9F");
     private static readonly Color MicrophoneLevelDim = Color.Parse("#16803D");
-    // Tracks which remote virtual-key codes are currently held so a focus-loss release can
-    // synthesize a matching key-up for each one, avoiding stuck Ctrl/Alt/Shift on the remote.
     /// <summary>
     /// Id of the remote copy request currently awaited. Replies carrying any other id belong to an
     /// older request.
     /// </summary>
     private Guid _pendingRemoteCopyRequestId;
-    /// <summary>
-    /// Participant ids whose microphone or speaker the room owner has muted. Membership is a set,
-    /// so repeated mute events for the same id have no further effect.
-    /// </summary>
     /// <summary>
     /// Upper bound on clipboard text forwarded for a remote paste: 4 * 1024 * 1024 = 4,194,304
     /// bytes.
@@ -94,23 +88,12 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     /// before it is abandoned.
     /// </summary>
     private static readonly TimeSpan RemoteCopyTimeout = TimeSpan.FromSeconds(3);
-    // name by controller id, from ParticipantJoined, so chat can say who sent remote input.
 
     // Typing indicator (mirrors the web client).
     private static readonly TimeSpan TypingIdleTimeout = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan TypingHeartbeatInterval = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan RemoteTypingTimeout = TimeSpan.FromSeconds(5);
-    /// <summary>
-    /// Entries hold a UTC expiry. An entry past its expiry is stale even if it has not yet been
-    /// removed.
-    /// </summary>
     private bool _isLocalTyping;
-    /// <summary>
-    /// Time the last typing signal was sent. It is compared against TypingHeartbeatInterval to
-    /// throttle repeats.
-    /// </summary>
-
-    // participants who have joined as web viewers; shown with a web badge in the list.
     private TextBox _roomIdEditableTextBox;
     /// <summary>
     /// Generated room PINs are exactly four characters long.
@@ -128,27 +111,16 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private bool _chatExportDirty;
     private bool _closePromptOpen;
     private bool _ownSpeakerMutedByOwner;
-    // Translated captions overlaid on the viewer picture.
     private static readonly FilePickerFileType[] ChatExportFileTypes =
     [
         new("HTML") { Patterns = ["*.html", "*.htm"] },
         new("CSV") { Patterns = ["*.csv"] },
         new("JSON") { Patterns = ["*.json"] }
     ];
-    // ----- Chat translation ------------------------------------------------------------------
-    // overflow (hamburger) menu in the chat input row; hosts copy-chat, copy-subtitles and send-file.
-    // chat lines kept with their original text and author so translation can be toggled back.
-    /// <summary>
-    /// Insertion order of _translatableChatLines. The oldest ids come out first, which allows old
-    /// lines to be trimmed in the order they arrived.
-    /// </summary>
     /// <summary>
     /// Sidebar width in device-independent pixels.
     /// </summary>
     private const double SidebarWidth = 480.0;
-    // Placeholder logo shown over the viewer area when no remote screen frames are available.
-    // Broadcast state placeholder; _broadcastViewerCountText holds the "N viewer(s)" line.
-    // Hint tooltip just above the remote-control toggle.
     private CancellationTokenSource _remoteControlHintPulseCts;
     private bool _recordingActiveInRoom;
     private bool _transcriptionActiveInRoom;
@@ -209,15 +181,11 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     private int _demoJoinWindowMinutes;
     private int _demoRoomDurationMinutes;
     private int _demoMaxParticipants;
-    // The License page URL carried by the server's license status.
     /// <summary>
     /// Demo room id and token held until the join they belong to completes.
     /// </summary>
     private string _pendingDemoRoomId;
     private string _pendingDemoRoomToken;
-    /// <summary>
-    /// Demo notices already shown, keyed by text, so each is displayed at most once.
-    /// </summary>
     private bool _webViewersAllowed;
     private bool _autoAllowCommunication;
     /// <summary>
@@ -225,10 +193,6 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     /// TextChanged event is ignored.
     /// </summary>
     private bool _normalizingRoomIdText;
-    /// <summary>
-    /// Remote mouse buttons currently held. They are released on capture loss, the same way keys
-    /// are.
-    /// </summary>
     private Point? _lastRemotePointerPosition;
     private IPointer _capturedRemotePointer;
     private DateTimeOffset? _activeRoomExpiresAtUtc;
@@ -238,9 +202,6 @@ public sealed partial class MainWindow : Window, IAsyncDisposable
     /// </summary>
     private DateTimeOffset? _roomCountdownDeadlineUtc;
     private int? _lastRoomCountdownSeconds;
-    /// <summary>
-    /// Warning thresholds already announced for the current room, so each fires only once.
-    /// </summary>
     /// <summary>
     /// Cursor position is broadcast at most every 100 ms, which is 10 updates per second.
     /// </summary>

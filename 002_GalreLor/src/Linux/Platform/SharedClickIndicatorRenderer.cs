@@ -1,8 +1,7 @@
 namespace GalreLor.Linux.Platform;
 
 /// <summary>
-/// Marks the controller's clicks on the shared screen. Its members come with screen sharing;
-/// until then nothing calls it.
+/// Marks the controller's clicks on the shared screen.
 /// </summary>
 internal sealed class SharedClickIndicatorRenderer
 {

@@ -5,8 +5,8 @@ namespace GalreLor.Linux.Platform;
 /// <summary>
 /// The desktop clipboard of this session (the X11 CLIPBOARD selection), read and written for a
 /// remote copy or paste with xclip. Avalonia's own X11 clipboard is not used here: its request for
-/// a selection that another program owns goes out only when something else flushes the X
-/// connection, so it often ends in its five-second wait with no text.
+/// a selection that another program owns is not flushed to the X server, so it is often still
+/// unanswered when its five-second wait runs out, and it returns no text.
 /// </summary>
 internal sealed class LinuxClipboardService
 {

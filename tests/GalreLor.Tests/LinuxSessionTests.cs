@@ -120,7 +120,7 @@ public sealed class LinuxSessionTests
         var ben = await JoinAsync(server, "Ben", "");
         await WaitUntilAsync(() => HasText(ana, "Room 123 456 789 · 2 in the room"));
         Click(ButtonWithText(ana, "Share screen"));
-        await WaitUntilAsync(() => Logged(ben, "Ana started sharing the screen."));
+        await WaitUntilAsync(() => HasText(ana, "Stop sharing") && Logged(ben, "Ana started sharing the screen."));
         Click(ControlButton(ana, "Ben"));
         await WaitUntilAsync(() => Logged(ben, "Ana gave you control of the shared screen. Click into it to use it."));
         using (var xclip = Process.Start(new ProcessStartInfo("xclip", ["-i", "-loops", "1", "-selection", "clipboard"]) { RedirectStandardInput = true })!)

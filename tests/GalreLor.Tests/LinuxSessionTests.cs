@@ -133,7 +133,7 @@ public sealed class LinuxSessionTests
         ben.GetVisualDescendants().OfType<Border>().Single(border => border.Focusable).Focus();
         ben.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
 
-        await WaitUntilAsync(() => File.Exists(log));
+        await WaitUntilAsync(() => File.Exists(log) && File.ReadAllText(log).EndsWith('\n'));
         Assert.Equal(["key ctrl+v pasted-from-ben-777"], await File.ReadAllLinesAsync(log));
         await DisposeAsync(ana, ben);
     }

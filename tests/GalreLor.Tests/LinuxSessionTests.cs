@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using GalreLor.Core.Configuration;
 using GalreLor.Core.Connection;
@@ -38,6 +39,13 @@ public sealed class LinuxSessionTests
         await WaitUntilAsync(() => HasText(ben, "Ana: hello"));
         Assert.True(HasText(ana, "Ana (me): hello"));
         Assert.Equal("", chat.Text);
+
+        // "Copy chat" in the chat menu puts the chat on the desktop clipboard, where other programs read it.
+        var menu = (Flyout)ben.GetVisualDescendants().OfType<Button>().Single(button => ToolTip.GetTip(button) as string == "More").Flyout!;
+        Click(((StackPanel)menu.Content!).Children.OfType<Button>().Single(button => button.GetLogicalDescendants().OfType<TextBlock>().Any(block => block.Text == "Copy chat")));
+        await WaitUntilAsync(() => HasText(ben, "Chat copied to the clipboard."));
+        using var xclip = Process.Start(new ProcessStartInfo("xclip", ["-o", "-selection", "clipboard"]) { RedirectStandardOutput = true })!;
+        Assert.Matches(@"\n\d\d:\d\d:\d\d Ana: hello\n", await xclip.StandardOutput.ReadToEndAsync());
         await DisposeAsync(ana, ben);
     }
 

@@ -709,12 +709,12 @@ public sealed partial class MainWindow
     private async Task CopyConversationAsync(string kind, List<ChatExportEntry> entries)
     {
         _chatMenuFlyout.Hide();
-        if (entries.Count == 0 || Clipboard is null)
+        if (entries.Count == 0)
             return;
         var title = string.IsNullOrWhiteSpace(_lastRoomId) ? kind : $"{kind} – Room {RoomIdText.FormatForDisplay(_lastRoomId)}";
         try
         {
-            await Clipboard.SetTextAsync(ChatClipboardExport.BuildPlainText(title, entries));
+            await _systemClipboard.SetTextAsync(ChatClipboardExport.BuildPlainText(title, entries));
             ShowToast(kind + " copied to the clipboard.");
         }
         catch (Exception error)

@@ -3,10 +3,11 @@ using System.Diagnostics;
 namespace GalreLor.Linux.Platform;
 
 /// <summary>
-/// The desktop clipboard of this session (the X11 CLIPBOARD selection), read and written for a
-/// remote copy or paste with xclip. Avalonia's own X11 clipboard is not used here: its request for
-/// a selection that another program owns is not flushed to the X server, so it is often still
-/// unanswered when its five-second wait runs out, and it returns no text.
+/// The desktop clipboard of this session (the X11 CLIPBOARD selection), read and written with xclip
+/// for a remote copy or paste and for copying the chat. Avalonia's own X11 clipboard is not used
+/// here: its request for a selection that another program owns is not flushed to the X server, so
+/// it is often still unanswered when its five-second wait runs out, and it returns no text; text it
+/// was given to serve was not seen by other programs.
 /// </summary>
 internal sealed class LinuxClipboardService
 {
@@ -43,7 +44,7 @@ internal sealed class LinuxClipboardService
 
     private Process Start(string direction)
     {
-        var startInfo = new ProcessStartInfo(_xclip ?? throw new InvalidOperationException("Remote copy and paste need xclip (Debian package xclip)."))
+        var startInfo = new ProcessStartInfo(_xclip ?? throw new InvalidOperationException("Copy and paste need xclip (Debian package xclip)."))
         {
             UseShellExecute = false,
             RedirectStandardInput = direction == "-i",

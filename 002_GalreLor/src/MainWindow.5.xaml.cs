@@ -700,7 +700,10 @@ namespace GalreLor
 
                     AddChat($"{senderName}: File received:", filePath);
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    AddLog("A received file could not be saved: " + ex.Message);
+                }
                 return;
             }
             else if (data.Length > 1 && data[0] == 4)

@@ -540,7 +540,8 @@ namespace GalreLor
             }
             try
             {
-                soundShareCapture = ProcessLoopbackCapture.Start(running.ProcessId, running.IncludeProcessTree, OnSharedSoundSamples);
+                soundShareCapture = ProcessLoopbackCapture.Start(running.ProcessId, running.IncludeProcessTree, OnSharedSoundSamples,
+                    ex => Dispatcher.BeginInvoke(() => OnSoundShareFailed(running, ex)));
                 soundShareSource = running;
                 AddLog("Sharing sound: " + running.Label + ".", false);
             }
@@ -569,6 +570,15 @@ namespace GalreLor
                 AddLog("Stopped sharing sound (" + source?.Label + ").", false);
             }
             UpdateOverlaySoundButton();
+        }
+
+        private void OnSoundShareFailed(SoundSourceOption source, Exception ex)
+        {
+            // A capture that failed while running has ended; it is stopped here unless another
+            // source has replaced it since.
+            if (!ReferenceEquals(soundShareSource, source)) return;
+            StopSoundShare(false);
+            AddLog("The computer sound could not be shared: " + ex.Message, false);
         }
 
         private void UpdateOverlaySoundButton()

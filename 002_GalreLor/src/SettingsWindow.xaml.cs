@@ -841,10 +841,10 @@ namespace GalreLor
                 if (capture is null)
                 {
                     // All UI work from this thread goes through the dispatcher and is dropped once
-                    // the window is closing.
+                    // the window is closing or this test has been stopped.
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (isClosing) return;
+                        if (isClosing || token.IsCancellationRequested) return;
                         StopCameraTest();
                         ShowCameraError("The camera could not be opened.");
                     }));
@@ -868,7 +868,7 @@ namespace GalreLor
                     var jpegBytes = GalreLor.Media.WindowsCameraCapture.EncodeFrame(frame, 60);
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (isClosing) return;
+                        if (isClosing || token.IsCancellationRequested) return;
                         try
                         {
                             using var ms = new System.IO.MemoryStream(jpegBytes);
@@ -898,9 +898,11 @@ namespace GalreLor
             }
             catch (Exception exception)
             {
+                // A stop disposes the token source, so a wait on its handle can throw here; that
+                // is no camera error.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    if (isClosing) return;
+                    if (isClosing || token.IsCancellationRequested) return;
                     StopCameraTest();
                     ShowCameraError(exception.Message);
                 }));

@@ -292,7 +292,8 @@ public static class UpdateManifestSecurity
 
         // Build and Revision must not be negative, so four parts are required. The
         // round-trip comparison rejects non-canonical forms such as "01.2.3.4".
-        if (manifest.Version.Length is <= 0 or > 64 ||
+        if (manifest.Version is null ||
+            manifest.Version.Length is <= 0 or > 64 ||
             !Version.TryParse(manifest.Version, out version) ||
             version.Build < 0 ||
             version.Revision < 0 ||
@@ -309,7 +310,8 @@ public static class UpdateManifestSecurity
         }
 
         // Comparing against Path.GetFileName rejects any value that contains a directory part.
-        if (manifest.FileName.Length is <= 0 or > 128 ||
+        if (manifest.FileName is null ||
+            manifest.FileName.Length is <= 0 or > 128 ||
             manifest.FileName.Any(char.IsControl) ||
             !string.Equals(Path.GetFileName(manifest.FileName), manifest.FileName, StringComparison.Ordinal))
         {
@@ -329,9 +331,9 @@ public static class UpdateManifestSecurity
             return false;
         }
 
-        if (manifest.Signature.Length > 2048)
+        if (manifest.Signature is null || manifest.Signature.Length > 2048)
         {
-            error = "The update manifest signature is too large.";
+            error = "The update manifest signature is missing or too large.";
             return false;
         }
 
@@ -339,8 +341,8 @@ public static class UpdateManifestSecurity
     }
 
     static bool IsUpperHexSha256(string value) =>
-        value.Length == 64 && value.All(character => (character >= '0' && character <= '9') ||
-                                                     (character >= 'A' && character <= 'F'));
+        value is not null && value.Length == 64 && value.All(character => (character >= '0' && character <= '9') ||
+                                                                         (character >= 'A' && character <= 'F'));
 
     /// <summary>
     /// The fields are joined with '\n' after a fixed prefix and end with a trailing newline.

@@ -151,7 +151,8 @@ public static class LocalRoomRequestChannel
     private static NamedPipeServerStream CreateServerPipe(string pipeName)
     {
         // A missing SID is raised as IOException so that RunServerAsync logs it and stops.
-        var user = WindowsIdentity.GetCurrent().User
+        using var identity = WindowsIdentity.GetCurrent();
+        var user = identity.User
             ?? throw new IOException("The current user has no SID.");
         // The only allow rule is for the current user's SID, so other accounts cannot open the
         // pipe.

@@ -19,7 +19,9 @@ internal sealed class ProcessLoopbackCapture : IDisposable
         this.thread = thread;
     }
 
-    internal static ProcessLoopbackCapture Start(int processId, bool includeProcessTree, Action<ReadOnlySpan<short>> onSamples)
+    /// <param name="onFailure">Called on the capture thread when capture fails after it has started; the capture has ended then.</param>
+    internal static ProcessLoopbackCapture Start(int processId, bool includeProcessTree, Action<ReadOnlySpan<short>> onSamples,
+        Action<Exception> onFailure)
     {
         using var ready = new ManualResetEventSlim();
         Exception? failure = null;
@@ -27,7 +29,7 @@ internal sealed class ProcessLoopbackCapture : IDisposable
 
         // capture is assigned before thread.Start, so the lambda's capture! is always set when Run
         // begins.
-        var thread = new Thread(() => capture!.Run(processId, includeProcessTree, onSamples, ready, e => failure = e))
+        var thread = new Thread(() => capture!.Run(processId, includeProcessTree, onSamples, ready, e => failure = e, onFailure))
         {
             IsBackground = true,
             Name = "AlreDex Computer Sound Capture",
@@ -57,7 +59,8 @@ internal sealed class ProcessLoopbackCapture : IDisposable
         bool includeProcessTree,
         Action<ReadOnlySpan<short>> onSamples,
         ManualResetEventSlim ready,
-        Action<Exception> reportFailure)
+        Action<Exception> reportFailure,
+        Action<Exception> onFailure)
     {
         ProcessLoopbackInterop.IAudioClient? audioClient = null;
         ProcessLoopbackInterop.IAudioCaptureClient? captureClient = null;
@@ -143,9 +146,9 @@ internal sealed class ProcessLoopbackCapture : IDisposable
                 }
             }
         }
-        catch (Exception)
+        catch (Exception exception)
         {
-            return;
+            onFailure(exception);
         }
         finally
         {

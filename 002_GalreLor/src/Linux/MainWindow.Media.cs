@@ -273,7 +273,7 @@ public sealed partial class MainWindow
             (double X, double Y)? last = null;
             while (await timer.WaitForNextTickAsync(cancellationToken))
             {
-                if (!X11Native.TryGetPointer(display, out var x, out var y) || (x, y) == last || x <= 0 || y <= 0 || x >= 1 || y >= 1)
+                if (!X11Native.TryGetPointer(display, out var x, out var y) || (x, y) == last || x < 0 || y < 0 || x > 1 || y > 1)
                     continue;
                 last = (x, y);
                 await _connection.SendDtoAsync(new RalbeZo

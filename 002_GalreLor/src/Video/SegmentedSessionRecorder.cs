@@ -17,8 +17,9 @@ internal sealed class SegmentedSessionRecorder : IDisposable
     private Task finalizationChain = Task.CompletedTask;
     /// <summary>
     /// Guarded by stateLock, because the finalization continuations add to it from pool threads.
+    /// Each recording gets its own list, so a stop result still being built keeps its errors.
     /// </summary>
-    private readonly List<string> finalizationErrors = new();
+    private List<string> finalizationErrors = new();
 
     /// <summary>
     /// Volatile because audio and frame calls read it without taking stateLock.
@@ -68,7 +69,7 @@ internal sealed class SegmentedSessionRecorder : IDisposable
             // Resetting the chain here means a new recording does not wait on finalizations left
             // over from an earlier one.
             finalizationChain = Task.CompletedTask;
-            finalizationErrors.Clear();
+            finalizationErrors = new();
 
             RecordingLog.Write($"Recording started: target={intendedFinalPath}, workFolder={store.FolderPath}");
             // The first segment must exist before IsRecording is set. If its start throws,
@@ -116,13 +117,14 @@ internal sealed class SegmentedSessionRecorder : IDisposable
             QueueCurrentSegmentFinalizationLocked();
             completedStore = store!;
             store = null;
+            List<string> recordingErrors = finalizationErrors;
 
             // The result is built only after every queued segment has finished. It lists only the
             // segments that succeeded and were saved to the store.
             return finalizationChain.ContinueWith(_ =>
             {
                 string[] errors;
-                lock (stateLock) errors = finalizationErrors.ToArray();
+                lock (stateLock) errors = recordingErrors.ToArray();
                 var result = new StopResult(completedStore, completedStore.CompletedSegmentPaths,
                                              completedStore.IntendedFinalPath, errors);
                 RecordingLog.Write($"StopAsync: all segments finalized - {result.SegmentPaths.Count} usable, {errors.Length} failed");
@@ -152,6 +154,7 @@ internal sealed class SegmentedSessionRecorder : IDisposable
         segment.RequestStop();
 
         PendingRecordingStore completedStore = store!;
+        List<string> recordingErrors = finalizationErrors;
         // Each wait runs after the previous one, so the store's segment list stays in recording
         // order. A failure is caught here so that it never breaks the chain for later segments.
         finalizationChain = finalizationChain.ContinueWith(_ =>
@@ -164,7 +167,7 @@ internal sealed class SegmentedSessionRecorder : IDisposable
             catch (Exception ex)
             {
                 RecordingLog.Write($"Segment finalization FAILED ({segmentPath}): {ex}");
-                lock (stateLock) finalizationErrors.Add(Path.GetFileName(segmentPath) + ": " + ex.Message);
+                lock (stateLock) recordingErrors.Add(Path.GetFileName(segmentPath) + ": " + ex.Message);
             }
         }, TaskScheduler.Default);
     }
@@ -201,7 +204,17 @@ internal sealed class SegmentedSessionRecorder : IDisposable
             if (!IsRecording) return;
             RecordingLog.Write("Rotation: starting next segment");
             QueueCurrentSegmentFinalizationLocked();
-            StartNewSegmentLocked();
+            try
+            {
+                StartNewSegmentLocked();
+            }
+            catch (Exception ex)
+            {
+                // A failed start costs this segment only: recording goes on without one, the stop
+                // result lists the error and the next tick tries a new segment.
+                RecordingLog.Write($"Segment start FAILED: {ex}");
+                finalizationErrors.Add(ex.Message);
+            }
         }
     }
 

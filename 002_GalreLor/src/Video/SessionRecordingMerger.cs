@@ -362,11 +362,22 @@ internal static class SessionRecordingMerger
             Marshal.Release(readerPtr);
             IMFSourceReader reader = (IMFSourceReader)readerObject;
 
-            // A missing video stream throws, which makes the caller skip the whole segment.
-            uint videoStreamIndex = ResolveStreamIndex(reader, MediaFoundationInterop.MFMediaType_Video);
-            MediaFoundationInterop.Check(reader.GetCurrentMediaType(videoStreamIndex, out nint videoTypePtr));
-            IMFMediaType videoType = (IMFMediaType)Marshal.GetTypedObjectForIUnknown(videoTypePtr, typeof(IMFMediaType));
-            Marshal.Release(videoTypePtr);
+            // A missing video stream throws, which makes the caller skip the whole segment; the
+            // reader is released first, so the segment file is not held open.
+            uint videoStreamIndex;
+            IMFMediaType videoType;
+            try
+            {
+                videoStreamIndex = ResolveStreamIndex(reader, MediaFoundationInterop.MFMediaType_Video);
+                MediaFoundationInterop.Check(reader.GetCurrentMediaType(videoStreamIndex, out nint videoTypePtr));
+                videoType = (IMFMediaType)Marshal.GetTypedObjectForIUnknown(videoTypePtr, typeof(IMFMediaType));
+                Marshal.Release(videoTypePtr);
+            }
+            catch
+            {
+                Marshal.FinalReleaseComObject(readerObject);
+                throw;
+            }
 
             uint? audioStreamIndex = null;
             IMFMediaType? audioType = null;
@@ -409,10 +420,10 @@ internal static class SessionRecordingMerger
             }
             StreamCopyResult audio = CopyStream(reader, sink, audioStreamIndex.Value, outAudioIndex.Value, segmentOffset);
 
-            // With audio, the next segment starts at whichever is later: the audio end or the last
-            // video sample time. For example, audio ending at 10_020_000 and the last frame at
-            // 10_000_000 give an offset of 10_020_000.
-            segmentOffset = Math.Max(audio.EndHns, video.LastSampleTimeHns);
+            // With audio, the next segment starts at whichever is later: the audio end or the end
+            // of the last video frame. For example, audio ending at 10_020_000 and the last frame
+            // ending at 10_000_000 give an offset of 10_020_000.
+            segmentOffset = Math.Max(audio.EndHns, video.EndHns);
         }
 
         public void Dispose(bool releaseMediaTypes)

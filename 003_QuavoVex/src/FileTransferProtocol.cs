@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace QuavoVex;
@@ -123,8 +124,7 @@ public static class FileTransferProtocol
 
         int position = 0;
         packet[position++] = Marker;
-        // Command 0x00 is Start; TryGetCommand reads this octet back as the command.
-        packet[position++] = 0x00;
+        packet[position++] = (byte)FileTransferCommand.Start;
         BinaryPrimitives.WriteInt64LittleEndian(packet.AsSpan(position, sizeof(long)), transferId);
         position += sizeof(long);
         WriteUtf8(packet, ref position, senderNameBytes);
@@ -159,7 +159,7 @@ public static class FileTransferProtocol
         packet[0] = Marker;
         // Chunk, end and cancel all share the 10-byte header of marker, command and little-endian
         // transfer id at offset 2, which TryGetTransferId relies on.
-        packet[1] = 0x01;
+        packet[1] = (byte)FileTransferCommand.Chunk;
         BinaryPrimitives.WriteInt64LittleEndian(packet.AsSpan(2, sizeof(long)), transferId);
         data.CopyTo(packet.AsSpan(TransferHeaderLength));
 
@@ -176,7 +176,7 @@ public static class FileTransferProtocol
     {
         ArgumentOutOfRangeException.ThrowIfZero(transferId);
 
-        if (sha256.Length != 32)
+        if (sha256.Length != SHA256.HashSizeInBytes)
         {
             throw new ArgumentException("A SHA-256 value must contain 32 bytes.", nameof(sha256));
         }
@@ -184,7 +184,7 @@ public static class FileTransferProtocol
         // 10 header bytes plus the 32-byte digest give the fixed 42-byte length.
         byte[] packet = new byte[EndPacketLength];
         packet[0] = Marker;
-        packet[1] = 0x02;
+        packet[1] = (byte)FileTransferCommand.End;
         BinaryPrimitives.WriteInt64LittleEndian(packet.AsSpan(2, sizeof(long)), transferId);
         sha256.CopyTo(packet.AsSpan(TransferHeaderLength));
 
@@ -202,7 +202,7 @@ public static class FileTransferProtocol
 
         byte[] packet = new byte[TransferHeaderLength];
         packet[0] = Marker;
-        packet[1] = 0x03;
+        packet[1] = (byte)FileTransferCommand.Cancel;
         BinaryPrimitives.WriteInt64LittleEndian(packet.AsSpan(2, sizeof(long)), transferId);
 
         return packet;

@@ -121,7 +121,6 @@ public static class ChatClipboardExport
     {
         ArgumentNullException.ThrowIfNull(html);
 
-        var encoding = Encoding.UTF8;
         const string Template =
             "Version:0.9\r\n" +
             "StartHTML:{0:D10}\r\n" +
@@ -130,7 +129,7 @@ public static class ChatClipboardExport
             "EndFragment:{3:D10}\r\n";
         // Every offset is padded to ten digits, so the header length does not change once
         // the real offsets are filled in.
-        int headerLength = encoding.GetByteCount(string.Format(CultureInfo.InvariantCulture, Template, 0, 0, 0, 0));
+        int headerLength = Encoding.UTF8.GetByteCount(string.Format(CultureInfo.InvariantCulture, Template, 0, 0, 0, 0));
         // Ordinal search for the marker text; the first occurrence of each marker is used.
         int start = html.IndexOf(FragmentStart, StringComparison.Ordinal);
         int end = html.IndexOf(FragmentEnd, StringComparison.Ordinal);
@@ -209,8 +208,7 @@ public static class ChatClipboardExport
             bool wrap = message.Contains('\n') || original.Length > 0;
             string cellOpen = string.Create(CultureInfo.InvariantCulture,
                 $"<td style=\"{CellBorder}{subtitleStyle}white-space:{(wrap ? "normal" : "nowrap")}\">");
-            // This is the same border as CellBorder, written out in full, plus a fixed nowrap.
-            string plainCellOpen = "<td style=\"border:1px solid #cbd5e1;" + subtitleStyle + "white-space:nowrap\">";
+            string plainCellOpen = "<td style=\"" + CellBorder + subtitleStyle + "white-space:nowrap\">";
 
             html.Append("<tr valign=\"top\">");
             html.Append(plainCellOpen).Append(Format(entry.Timestamp, "HH:mm:ss")).Append("</td>");

@@ -248,7 +248,7 @@ public static class ChatClipboardExport
     private static void AppendHtmlPictureRow(StringBuilder html, ChatClipboardImage image, string fileName)
     {
         var (width, height) = DisplaySize(image);
-        string bareCell = "<td style=\"border:1px solid #cbd5e1;\"></td>";
+        string bareCell = "<td style=\"" + CellBorder + "\"></td>";
         html.Append("<tr valign=\"top\">")
             .Append(bareCell)
             .Append(bareCell)
@@ -347,11 +347,11 @@ public static class ChatClipboardExport
 
         // Header cells are bold and subtitle rows teal; the teal applies to all three cells of the
         // row.
-        string bold = header ? @"\b " : subtitle ? @"\cf2 " : string.Empty;
+        string cellStyle = header ? @"\b " : subtitle ? @"\cf2 " : string.Empty;
         rtf.Append(@"\pard\intbl");
-        rtf.Append('{').Append(bold).Append(EscapeRtf(time)).Append(@"}\cell ");
-        rtf.Append('{').Append(bold).Append(EscapeRtf(name)).Append(@"}\cell ");
-        rtf.Append('{').Append(bold).Append(messageRtf ?? EscapeRtf(message ?? string.Empty)).Append(@"}\cell ");
+        rtf.Append('{').Append(cellStyle).Append(EscapeRtf(time)).Append(@"}\cell ");
+        rtf.Append('{').Append(cellStyle).Append(EscapeRtf(name)).Append(@"}\cell ");
+        rtf.Append('{').Append(cellStyle).Append(messageRtf ?? EscapeRtf(message ?? string.Empty)).Append(@"}\cell ");
         rtf.Append(@"\row ");
     }
 

@@ -115,10 +115,8 @@ public static class ChatHtmlExport
     {
         try
         {
-            // Despite its name, the value is only the base64 payload; the data URI prefix is added
-            // just below.
-            string dataUri = encodeThumbnailBase64(imagePath);
-            html.Append(CultureInfo.InvariantCulture, $"<img src=\"data:image/jpeg;base64,{dataUri}\" width=\"{EmbeddedImageWidth}\" ")
+            string base64Jpeg = encodeThumbnailBase64(imagePath);
+            html.Append(CultureInfo.InvariantCulture, $"<img src=\"data:image/jpeg;base64,{base64Jpeg}\" width=\"{EmbeddedImageWidth}\" ")
                 .Append(CultureInfo.InvariantCulture, $"alt=\"{Escape(Path.GetFileName(imagePath))}\">");
         }
         catch (Exception ex)

@@ -191,12 +191,12 @@ public static class LocalRoomRequestChannel
         CancellationToken cancellationToken)
     {
         using var buffer = new MemoryStream();
-        var single = new byte[256];
+        var chunk = new byte[256];
         // The size is checked before each read. If no newline arrives while the buffered length is
         // at most 4096 bytes, the read fails instead of growing without bound.
         while (buffer.Length <= MaximumMessageBytes)
         {
-            var count = await stream.ReadAsync(single, cancellationToken).ConfigureAwait(false);
+            var count = await stream.ReadAsync(chunk, cancellationToken).ConfigureAwait(false);
             // A zero-byte read means the peer closed the pipe before finishing its line. This
             // becomes an IOException, which the server logs.
             if (count == 0)
@@ -207,9 +207,9 @@ public static class LocalRoomRequestChannel
             // The message ends at the first newline in this chunk. The writer appends exactly one
             // newline, and the default JSON serializer escapes newlines inside strings, so a
             // serialized payload never contains a raw one.
-            var line = Array.IndexOf(single, (byte)'\n', 0, count);
-            buffer.Write(single, 0, line < 0 ? count : line);
-            if (line >= 0)
+            var newlineIndex = Array.IndexOf(chunk, (byte)'\n', 0, count);
+            buffer.Write(chunk, 0, newlineIndex < 0 ? count : newlineIndex);
+            if (newlineIndex >= 0)
             {
                 return Encoding.UTF8.GetString(buffer.GetBuffer(), 0, (int)buffer.Length);
             }

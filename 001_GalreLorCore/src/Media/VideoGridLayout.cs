@@ -238,11 +238,11 @@ public static class VideoGridLayout
         int[] boundaries = new int[rows + 1];
         boundaries[rows] = count;
         int rowIndex = rows;
-        int end2 = count;
+        int boundary = count;
         while (rowIndex > 0)
         {
-            end2 = split[end2, rowIndex];
-            boundaries[rowIndex - 1] = end2;
+            boundary = split[boundary, rowIndex];
+            boundaries[rowIndex - 1] = boundary;
             rowIndex--;
         }
 
@@ -251,10 +251,10 @@ public static class VideoGridLayout
         double stackHeight = (rows * unitHeight) + ((rows - 1) * gap);
         double top = (height - stackHeight) / 2d;
 
-        for (int rowIndex2 = 0; rowIndex2 < rows; rowIndex2++)
+        for (int row = 0; row < rows; row++)
         {
-            int rowStart = boundaries[rowIndex2];
-            int rowEnd = boundaries[rowIndex2 + 1];
+            int rowStart = boundaries[row];
+            int rowEnd = boundaries[row + 1];
             int rowTileCount = rowEnd - rowStart;
 
             // The row's total width at the common height, centred horizontally.

@@ -228,10 +228,10 @@ internal static class PipeWireAudioDeviceService
         // and the format of the audio connection.
         startInfo.ArgumentList.Add("--rate");
         startInfo.ArgumentList.Add(
-            16000.ToString(CultureInfo.InvariantCulture)
+            PipeWireAudioService.SampleRate.ToString(CultureInfo.InvariantCulture)
         );
         startInfo.ArgumentList.Add("--channels");
-        startInfo.ArgumentList.Add(1.ToString(CultureInfo.InvariantCulture));
+        startInfo.ArgumentList.Add(PipeWireAudioService.Channels.ToString(CultureInfo.InvariantCulture));
         startInfo.ArgumentList.Add("--format");
         startInfo.ArgumentList.Add("s16");
         if (RawModeSupported.Value)
@@ -239,7 +239,7 @@ internal static class PipeWireAudioDeviceService
         startInfo.ArgumentList.Add("--latency");
         // Kept equal to PlaybackLatencyMilliseconds, which the microphone ducking window adds to
         // the playback time.
-        startInfo.ArgumentList.Add("100ms");
+        startInfo.ArgumentList.Add(PipeWireAudioService.PlaybackLatencyMilliseconds.ToString(CultureInfo.InvariantCulture) + "ms");
         // A blank target leaves the choice of node to PipeWire's default.
         if (!string.IsNullOrWhiteSpace(targetNodeName))
         {

@@ -14,8 +14,8 @@ namespace GalreLor.Linux.Platform;
 /// </summary>
 internal sealed class PipeWireAudioService : IAsyncDisposable
 {
-    private const int SampleRate = 16000;
-    private const int Channels = 1;
+    internal const int SampleRate = 16000;
+    internal const int Channels = 1;
     private const int BytesPerSample = 2;
 
     /// <summary>
@@ -58,7 +58,7 @@ internal sealed class PipeWireAudioService : IAsyncDisposable
     /// <summary>
     /// The latency the playback stream asks PipeWire for.
     /// </summary>
-    private const int PlaybackLatencyMilliseconds = 100;
+    internal const int PlaybackLatencyMilliseconds = 100;
 
     private readonly AlreDexAudioConnection _connection = new();
     private readonly SemaphoreSlim _streamingGate = new(1, 1);

@@ -69,10 +69,7 @@ internal sealed class MessageDialogWindow : Window
         foreach (var (label, choice, fill) in new[] { (cancelText, ThreeWayChoice.Cancel, "#334155"), (secondaryText, ThreeWayChoice.Secondary, "#334155"), (primaryText, ThreeWayChoice.Primary, "#2d77ff") })
         {
             var button = new Button { Content = label, Background = Brush.Parse(fill), Foreground = Brushes.White, Padding = new Thickness(15, 9), MinWidth = 90 };
-            // Copied into a loop-local before the lambda captures it, so each button closes with
-            // its own choice.
-            var captured = choice;
-            button.Click += (_, _) => Close(captured);
+            button.Click += (_, _) => Close(choice);
             buttons.Children.Add(button);
         }
         Content = new StackPanel { Margin = new Thickness(24), Spacing = 20, Children = { text, buttons } };

@@ -125,37 +125,37 @@ namespace GalreLor.Linux
                 {
                     // The mute is one-way for the owner: once muted, the button is disabled, and
                     // only the participant can switch the microphone back on.
-                    var owner = _ownerMutedMicrophones.Contains(participantId);
+                    var microphoneMutedByOwner = _ownerMutedMicrophones.Contains(participantId);
                     var microphoneButton = new Button
                     {
                         Tag = participantId,
                         Content = LoadSvgIcon("mic.svg", iconSize: 15d),
-                        Background = Avalonia.Media.Brush.Parse(owner ? NeutralButtonColor : PositiveButtonColor),
+                        Background = Avalonia.Media.Brush.Parse(microphoneMutedByOwner ? NeutralButtonColor : PositiveButtonColor),
                         Foreground = Brushes.White,
                         Width = 34d,
                         Padding = new Thickness(0d),
                         Margin = new Thickness(6d, 0d, 0d, 0d),
-                        IsEnabled = _connection.IsConnected && !owner
+                        IsEnabled = _connection.IsConnected && !microphoneMutedByOwner
                     };
-                    ToolTip.SetTip(microphoneButton, owner ? "You muted this participant's microphone. Only they can switch it back on." : "Mute this participant's microphone. You cannot switch it back on afterwards.");
+                    ToolTip.SetTip(microphoneButton, microphoneMutedByOwner ? "You muted this participant's microphone. Only they can switch it back on." : "Mute this participant's microphone. You cannot switch it back on afterwards.");
                     microphoneButton.Click += OnMuteParticipantMicrophoneClick;
                     Grid.SetColumn(microphoneButton, 3);
                     row.Children.Add(microphoneButton);
 
                     // The same one-way rule holds for room audio sent to this participant.
-                    var ownerSpeaker = _ownerMutedSpeakers.Contains(participantId);
+                    var speakerMutedByOwner = _ownerMutedSpeakers.Contains(participantId);
                     var speakerButton = new Button
                     {
                         Tag = participantId,
                         Content = LoadSvgIcon("speaker.svg", iconSize: 15d),
-                        Background = Avalonia.Media.Brush.Parse(ownerSpeaker ? NeutralButtonColor : PositiveButtonColor),
+                        Background = Avalonia.Media.Brush.Parse(speakerMutedByOwner ? NeutralButtonColor : PositiveButtonColor),
                         Foreground = Brushes.White,
                         Width = 34d,
                         Padding = new Thickness(0d),
                         Margin = new Thickness(6d, 0d, 0d, 0d),
-                        IsEnabled = _connection.IsConnected && !ownerSpeaker
+                        IsEnabled = _connection.IsConnected && !speakerMutedByOwner
                     };
-                    ToolTip.SetTip(speakerButton, ownerSpeaker ? "You muted this participant's room audio. Only they can switch it back on." : "Stop sending room audio to this participant. You cannot switch it back on afterwards.");
+                    ToolTip.SetTip(speakerButton, speakerMutedByOwner ? "You muted this participant's room audio. Only they can switch it back on." : "Stop sending room audio to this participant. You cannot switch it back on afterwards.");
                     speakerButton.Click += OnMuteParticipantSpeakerClick;
                     Grid.SetColumn(speakerButton, 4);
                     row.Children.Add(speakerButton);

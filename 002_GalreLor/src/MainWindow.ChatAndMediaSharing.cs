@@ -277,9 +277,7 @@ namespace GalreLor
             }
             AddDebugCamera($"[CAM] Selected camera device index {deviceIndex.Value}, requesting on");
             activeCameraDeviceIndex = deviceIndex.Value;
-            // Camera capture is given a value of 55 at construction; its meaning is defined by
-            // WindowsCameraCapture.
-            coordinator.SetCameraCapture(new WindowsCameraCapture(deviceIndex.Value, 55));
+            coordinator.SetCameraCapture(new WindowsCameraCapture(deviceIndex.Value, jpegQuality: 55));
             await coordinator.SetCameraDesiredAsync(true);
             AddDebugCamera("[CAM] SetCameraDesiredAsync(true) completed (CAMERA_INTENT_SET sent)");
         }
@@ -328,7 +326,7 @@ namespace GalreLor
                 selectedMonitor.Width,
                 selectedMonitor.Height,
                 DrawSharedOverlay,
-                AUDIO_LATENCY_STEP_MS);
+                jpegQuality: 50);
             coordinator.SetScreenCapture(activeScreenCapture);
             ShowOverlay(selectedMonitor);
             // When resuming after an elevated restart, the saved capture bounds replace the

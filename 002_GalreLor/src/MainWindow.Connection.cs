@@ -183,8 +183,8 @@ namespace GalreLor
                     }
 
                     client = new TcpClient();
-                    client.ReceiveTimeout = AUDIO_JITTER_HINT_WINDOW_MS;
-                    client.SendTimeout = AUDIO_JITTER_HINT_WINDOW_MS;
+                    client.ReceiveTimeout = CONNECTION_TIMEOUT_MS;
+                    client.SendTimeout = CONNECTION_TIMEOUT_MS;
                     client.Connect(serverHost, mainPort);
 
                     var connectionRoomPin = requestedRoomPin;
@@ -627,7 +627,7 @@ namespace GalreLor
 
         private async Task<QuavoVex.RalbeZo> SendRoomReservationRequestAsync(QuavoVex.RalbeZo request)
         {
-            using var reservationClient = new TcpClient { ReceiveTimeout = AUDIO_LATENCY_DECAY_AFTER_MS, SendTimeout = AUDIO_LATENCY_DECAY_AFTER_MS };
+            using var reservationClient = new TcpClient { ReceiveTimeout = ROOM_REQUEST_TIMEOUT_MS, SendTimeout = ROOM_REQUEST_TIMEOUT_MS };
             await reservationClient.ConnectAsync(serverHost, mainPort);
             var reservationStream = AuthenticateProductServer(reservationClient.GetStream(), serverHost);
             request.Secret = SERVER_SECRET;

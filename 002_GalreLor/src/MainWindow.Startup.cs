@@ -49,23 +49,21 @@ public partial class MainWindow : Window
     private const int AUDIO_CAPTURE_BUFFER_MS = 20;
 
     /// <summary>
-    /// Step of the playback latency target, in milliseconds. The screen capture is also given this
-    /// value as its JPEG quality.
+    /// Step of the playback latency target, in milliseconds.
     /// </summary>
     private const int AUDIO_LATENCY_STEP_MS = 50;
     private const int AUDIO_LATENCY_CEILING_MS = 600;
 
     /// <summary>
-    /// The one-minute window of the network hint; also the main and audio sockets' time-outs,
-    /// which must outlast the 20 s ping interval.
+    /// Send and receive time-out of the main and audio sockets; it must outlast the 20 s ping
+    /// interval.
     /// </summary>
-    private const int AUDIO_JITTER_HINT_WINDOW_MS = 60000;
+    private const int CONNECTION_TIMEOUT_MS = 60000;
 
     /// <summary>
-    /// How long the latency target stays raised before it decays; also the time-out of one-shot
-    /// reservation requests.
+    /// Send and receive time-out of one-shot room requests such as reservations.
     /// </summary>
-    private const int AUDIO_LATENCY_DECAY_AFTER_MS = 15000;
+    private const int ROOM_REQUEST_TIMEOUT_MS = 15000;
 
     /// <summary>
     /// RMS of an incoming packet (full scale 32768) from which the microphone is ducked.
@@ -89,8 +87,7 @@ public partial class MainWindow : Window
     private const int MAX_REMOTE_PASTE_BYTES = 1024 * 1024;
 
     /// <summary>
-    /// Degrees the fit and fill icons turn for a horizontal band; also the pixels one wheel notch
-    /// pans the filled screen.
+    /// Pixels one wheel notch pans the filled screen.
     /// </summary>
     private const double ScreenViewWheelStep = 90;
     private const long ScreenViewClickAfterDragGuardMs = 300;

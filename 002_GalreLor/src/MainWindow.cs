@@ -204,7 +204,7 @@ namespace GalreLor
             PlaceInBand(screenViewOverviewHit, filled ? layout.Overview : ViewRect.Empty);
             screenViewOverviewHit.Cursor = vertical ? Cursors.SizeWE : Cursors.SizeNS;
             PlaceInBand(btnScreenFit, filled ? layout.FitButton : ViewRect.Empty);
-            iconScreenFit.LayoutTransform = vertical ? Transform.Identity : new RotateTransform(ScreenViewWheelStep);
+            iconScreenFit.LayoutTransform = vertical ? Transform.Identity : new RotateTransform(90);
             PlaceInBand(btnScreenFollow, filled ? layout.FollowButton : ViewRect.Empty);
 
             if (filled)
@@ -213,7 +213,7 @@ namespace GalreLor
                 return;
             }
             txtScreenFill.Visibility = vertical ? Visibility.Visible : Visibility.Collapsed;
-            iconScreenFill.LayoutTransform = vertical ? Transform.Identity : new RotateTransform(ScreenViewWheelStep);
+            iconScreenFill.LayoutTransform = vertical ? Transform.Identity : new RotateTransform(90);
             btnScreenFill.ToolTip = vertical ? "Fill height: enlarge the shared screen and choose which part you see" : "Fill width: enlarge the shared screen and choose which part you see";
             btnScreenFill.Visibility = Visibility.Visible;
             // The button has to be measured here to get its current size, because its text and

@@ -147,7 +147,6 @@ namespace GalreLor
             UpdateViewedScreenOwner();
             ResetRoomCountdown();
 
-            roomExpirationHandled = true;
             UpdateWindowTitle(false);
             // While the room-time warning is open, the alert is stored in pendingRoomExpiredAlert
             // instead of shown, so two dialogs never stack. The log entry above is still written
@@ -706,17 +705,17 @@ namespace GalreLor
                 }
                 return;
             }
-            else if (data.Length > 1 && data[0] == 4)
+            else if (data.Length > 1 && data[0] == QuavoVex.FileTransferProtocol.Marker)
             {
                 ProcessFileChunkPacket(data);
                 return;
             }
-            else if (data.Length > 1 && data[0] == 0x03)
+            else if (data.Length > 1 && data[0] == (byte)FrameData.DataType.AUDIO)
             {
                 AddDebugAudio($"[DEBUG-RECV] Audio packet on main channel discarded; audio is only allowed on port {activeAudioPort}");
                 return;
             }
-            else if (data.Length > 0 && data[0] == 5)
+            else if (data.Length > 0 && data[0] == RoomMediaCoordinator.MediaFrameMarker)
             {
                 mediaTransport?.RaiseMediaFrame(data);
                 return;

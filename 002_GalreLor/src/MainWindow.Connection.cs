@@ -39,9 +39,6 @@ using WpfButton = System.Windows.Controls.Button;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
-using System.Net.Sockets;
-using System.Net;
-using System.Diagnostics;
 using SWPoint = System.Windows.Point;
 using System.Windows.Media.Effects;
 using DColor = System.Drawing.Color;
@@ -381,13 +378,13 @@ namespace GalreLor
                         // Display the actual room number while connected.
                         this.txtRoomId.Text = FormatRoomIdForDisplay(roomIdValue);
 
-                        // FSCL16 start the media transport, bound to the existing TCP stream and socket.
+                        // Start the media transport, bound to the existing TCP stream and socket.
                         mediaTransport = new WindowsMediaTransport(MyClientId,
                             () => client == connectionClient && connectionClient.Connected,
                             (dto, ct) => Task.Run(() => TryWriteDto(dto, connectionStream), ct),
                             (frame, ct) => Task.Run(() => SendFramePacket(frame, connectionStream), ct));
 
-                        // FSCL18: Construct the media coordinator, wire its events, and start it.
+                        // Construct the media coordinator, wire its events, and start it.
                         mediaCoordinator = new GalreLor.Core.Media.RoomMediaCoordinator(
                             mediaTransport,
                             MyClientId,
@@ -457,7 +454,7 @@ namespace GalreLor
                         }
                     }
                 }
-                else // Disconnect (FSCL21)
+                else // Disconnect
                 {
                     if (!ConfirmLeavingClosesOtherRooms())
                         return;
@@ -487,7 +484,7 @@ namespace GalreLor
                     pingThread = null; receiveServerThread = null;
                     connectedClients.Clear();
 
-                    // FSCL21: Leaving a room means "back to normal" - clean up ALL the sharing
+                    // Leaving a room means "back to normal" - clean up ALL the sharing
                     // state, not just sharingInProgress.
 
                     guestAutoShareOwners.Clear();

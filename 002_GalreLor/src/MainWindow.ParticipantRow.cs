@@ -1,41 +1,8 @@
 #nullable disable
 namespace GalreLor;
 
-using Microsoft.Win32;
-using Newtonsoft.Json;
-using QRCoder;
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Pipes;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Threading;
-
-using DirectShowLib;
 using QuavoVex;
-using GalreLor.Core.Chat;
-using GalreLor.Core.Audio;
-using GalreLor.Core.Media;
-using GalreLor.Core.Rooms;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
+using System.Windows;
 
 public partial class MainWindow : Window {
     private sealed record UpdateInfo(Version Version, UpdateManifest Manifest);

@@ -1,5 +1,3 @@
-#region Using Directives
-
 using QuavoVex;
 using GalreLor.Core.Audio;
 using NAudio.CoreAudioApi;
@@ -34,7 +32,6 @@ using Orientation = System.Windows.Controls.Orientation;
 using Path = System.Windows.Shapes.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using WpfDrawingSettings = SharpVectors.Renderers.Wpf.WpfDrawingSettings;
-#endregion
 
 namespace GalreLor;
 

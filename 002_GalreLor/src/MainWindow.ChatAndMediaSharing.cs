@@ -131,14 +131,13 @@ namespace GalreLor
                 // The entry is created inside the dispatcher call because ChatEntry may build UI
                 // objects such as thumbnails, which must be made on the UI thread.
                 ChatEntry entry = createEntry();
-                string filePath = entry.FilePath;
                 lstChat.Items.Add(entry);
                 lstChat.ScrollIntoView(lstChat.Items[lstChat.Items.Count - 1]);
                 btnSaveChat.IsEnabled = true;
                 chatExportDirty = true;
                 if (entry.ThumbnailError != null)
                 {
-                    AddLog("[Thumbnail] Could not load '" + filePath + "': " + entry.ThumbnailError);
+                    AddLog("[Thumbnail] Could not load '" + entry.FilePath + "': " + entry.ThumbnailError);
                 }
             });
         }

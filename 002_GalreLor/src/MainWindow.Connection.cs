@@ -128,7 +128,7 @@ namespace GalreLor
                     throw new InvalidDataException("The client update manifest is too large.");
                 output.Write(buffer, 0, read);
             }
-            return new UTF8Encoding(false, true).GetString(output.GetBuffer(), 0, checked((int)output.Length));
+            return StrictUtf8.GetString(output.GetBuffer(), 0, checked((int)output.Length));
         }
 
         private static void StartUpdateInstaller(string installerPath)

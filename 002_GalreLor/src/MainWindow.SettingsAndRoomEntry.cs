@@ -89,8 +89,8 @@ public partial class MainWindow : Window
         // running afterwards.
         bool audioBelongsToSession = audioCapture is not null || connectedClients.Count > 0;
         bool playbackBelongsToSession = audioPlayer is not null || audioBuffer is not null || connectedClients.Count > 0;
-        string passiveMicrophone = microphoneDeviceName;
-        string passiveSpeaker = speakerDeviceName;
+        string microphoneBeforeDialog = microphoneDeviceName;
+        string speakerBeforeDialog = speakerDeviceName;
         string savedSpokenLanguage = UserSettings.LoadSpokenLanguage();
         try
         {
@@ -208,8 +208,8 @@ public partial class MainWindow : Window
             // Devices are restarted only when the selection changed or the stream is no longer
             // running. For example, after a canceled dialog with unchanged devices whose test
             // stopped capture, capture is started again.
-            bool microphoneChanged = !string.Equals(passiveMicrophone, microphoneDeviceName, StringComparison.Ordinal);
-            bool speakerChanged = !string.Equals(passiveSpeaker, speakerDeviceName, StringComparison.Ordinal);
+            bool microphoneChanged = !string.Equals(microphoneBeforeDialog, microphoneDeviceName, StringComparison.Ordinal);
+            bool speakerChanged = !string.Equals(speakerBeforeDialog, speakerDeviceName, StringComparison.Ordinal);
             if (audioBelongsToSession && (microphoneChanged || audioCapture is null))
             {
                 StopAudioCapture();
@@ -406,11 +406,11 @@ public partial class MainWindow : Window
         }
         TextBox? roomPinEditableTextBox = txtRoomPin.Template?.FindName("PART_EditableTextBox", txtRoomPin) as TextBox;
         int currentDigitCount = (txtRoomPin.Text ?? string.Empty).Count(char.IsAsciiDigit);
-        int enteredDigitCount = (roomPinEditableTextBox?.SelectedText ?? string.Empty).Count(char.IsAsciiDigit);
+        int replacedDigitCount = (roomPinEditableTextBox?.SelectedText ?? string.Empty).Count(char.IsAsciiDigit);
         // Allows at most 4 digits in total. Selected digits are about to be replaced, so they are
         // subtracted. For example, with "1234" and "34" selected, typing "5" gives 4 - 2 + 1 = 3,
         // which is accepted.
-        e.Handled = currentDigitCount - enteredDigitCount + e.Text.Length > 4;
+        e.Handled = currentDigitCount - replacedDigitCount + e.Text.Length > 4;
     }
 
     private string GetEnteredRoomPin()
@@ -649,8 +649,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        string remoteThumbprint = remoteCertificate.Thumbprint;
-        return string.Equals(remoteThumbprint, SERVER_CERT_THUMBPRINT, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(remoteCertificate.Thumbprint, SERVER_CERT_THUMBPRINT, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -815,9 +814,9 @@ public partial class MainWindow : Window
 
     private HttpClient CreateUpdateHttpClient(HttpClientHandler handler)
     {
-        HttpClient client = new HttpClient(handler);
-        client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", AlreDexProtocol.BuildUpdateUserAgent(VERSION));
-        return client;
+        HttpClient httpClient = new HttpClient(handler);
+        httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", AlreDexProtocol.BuildUpdateUserAgent(VERSION));
+        return httpClient;
     }
 
     /// <summary>

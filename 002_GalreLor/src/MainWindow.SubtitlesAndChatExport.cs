@@ -19,8 +19,8 @@ namespace GalreLor
     {
         private void lstMentions_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // PreviewMouseLeftButtonDown auf der ListBox selbst: die Auswahl ist
-            // dann noch nicht umgesprungen.
+            // PreviewMouseLeftButtonDown on the ListBox itself: the selection has not moved
+            // yet.
             if (e.OriginalSource is not DependencyObject source) return;
             var item = ItemsControl.ContainerFromElement(lstMentions, source) as ListBoxItem;
             if (item?.DataContext is not MentionCandidate candidate) return;
@@ -40,8 +40,8 @@ namespace GalreLor
             CloseMentionPicker();
         }
 
-        // Chat-Tab aktivieren und den Eingabefeld-Fokus setzen. Reihenfolge wichtig:
-        // erst SelectedItem, dann Focus.
+        // Activates the chat tab and focuses the input box. The order matters: SelectedItem
+        // first, then Focus.
         private void FocusChatComposer()
         {
             chatTabs.SelectedItem = tabChat;
@@ -54,7 +54,7 @@ namespace GalreLor
             // The caret goes to the end so typing continues after the existing draft.
             txtMessage.CaretIndex = txtMessage.Text?.Length ?? 0;
         }
-        private void SendMessage(string typ, string message, string? clipboardRtf = null, string? clipboardHtml = null, string? clipboardError = null, Guid clipboardRequestId = default, Guid targetClientId = default, string? spokenLanguage = null, string? chatEcho = null, bool translateChat = false, bool keepRoomOpen = false, bool toRoomOwner = false)
+        private void SendMessage(string action, string message, string? clipboardRtf = null, string? clipboardHtml = null, string? clipboardError = null, Guid clipboardRequestId = default, Guid targetClientId = default, string? spokenLanguage = null, string? chatEcho = null, bool translateChat = false, bool keepRoomOpen = false, bool toRoomOwner = false)
         {
             try
             {
@@ -66,7 +66,7 @@ namespace GalreLor
 
                 var dto = new QuavoVex.RalbeZo
                 {
-                    Action = typ,
+                    Action = action,
                     ComputerName = Environment.MachineName,
                     DisplayName = displayName,
                     ClientId = MyClientId,
@@ -92,7 +92,7 @@ namespace GalreLor
 
                 // The local echo is added only after the write succeeded, so a failed send shows
                 // no message as sent.
-                if (typ == "CHAT" && !string.IsNullOrEmpty(message))
+                if (action == "CHAT" && !string.IsNullOrEmpty(message))
                 {
                     AddChat(chatEcho ?? $"{displayName} (me): {message}");
                 }
@@ -209,7 +209,7 @@ namespace GalreLor
             // instead of adding a row.
             if (!subtitleLines.TryGetValue(speakerId, out var line))
             {
-                // Höchstens zwei gleichzeitige Zeilen.
+                // At most two lines at the same time.
                 while (subtitleLines.Count >= 2)
                 {
                     // The oldest line is the one earliest in the overlay's children, because new
@@ -242,8 +242,7 @@ namespace GalreLor
                 var expiry = new DispatcherTimer { Interval = SUBTITLE_LINGER };
                 // Each line's timer removes the line by speaker, so RemoveSubtitleLine must
                 // tolerate a speaker already gone.
-                var capturedSpeaker = speakerId;
-                expiry.Tick += (_, _) => RemoveSubtitleLine(capturedSpeaker);
+                expiry.Tick += (_, _) => RemoveSubtitleLine(speakerId);
 
                 line = new SubtitleLine { Container = container, Text = textBlock, Expiry = expiry };
                 subtitleLines[speakerId] = line;
@@ -305,14 +304,14 @@ namespace GalreLor
                 return;
             }
 
-            // Die Übersetzung hängt an den Live-Untertiteln: ohne sie
-            // verschwindet der Schalter.
+            // Translation depends on the live subtitles: without them the switch
+            // disappears.
             btnTranslateChat.Visibility = transcriptionActiveInRoom ? Visibility.Visible : Visibility.Collapsed;
 
             var on = btnTranslateChat.IsChecked == true;
             txtTranslateChatState.Text = on ? "On" : "Off";
             translateChatStateBadge.Background = (Brush)FindResource(on ? "Success" : "Surface3");
-            btnTranslateChat.ToolTip = btnTranslateChat.IsChecked == true
+            btnTranslateChat.ToolTip = on
                 ? "Translate: your messages are translated for participants who speak another language. Code, quotes and links stay as written. Click to send in the original; Ctrl+Enter sends a single message in the original."
                 : "Translate is off: your messages go out in the original. Click to have them translated for participants who speak another language.";
         }
@@ -350,7 +349,7 @@ namespace GalreLor
                 var elapsed = DateTime.UtcNow - recordingStartedAtUtc;
                 btnRecording.ToolTip = $"Stop recording this session ({FormatRecordingElapsed(elapsed)}).";
 
-                // Laufzeit live neben dem roten Punkt anzeigen.
+                // The running time is shown live next to the red dot.
                 txtRecordingElapsed.Text = FormatRecordingElapsed(elapsed);
                 txtRecordingElapsed.Visibility = Visibility.Visible;
 
@@ -511,7 +510,7 @@ namespace GalreLor
             var entries = CollectChatExportEntries(recordingChatStartIndex);
             if (entries.Count == 0)
             {
-                // Kein Chat im Aufnahmezeitraum: keine leere Datei anlegen.
+                // No chat during the recording: no empty file is created.
                 return;
             }
 
@@ -555,7 +554,7 @@ namespace GalreLor
 
         private void chatMenuPopup_Opened(object sender, EventArgs e)
         {
-            // Nur Chat-Einträge zählen als Inhalt.
+            // Only chat entries count as content.
             btnCopyChat.IsEnabled = lstChat.Items.OfType<ChatEntry>().Any();
             btnCopySubtitles.IsEnabled = transcriptExportEntries.Count > 0;
         }
@@ -598,8 +597,8 @@ namespace GalreLor
             }
         }
 
-        // Kurzbestätigung: das "..."-Icon kurz als Häkchen zeigen; nach kurzer Zeit
-        // zurück.
+        // Short confirmation: the "..." icon briefly shows a checkmark, then switches
+        // back.
         private void FlashChatMenuDone()
         {
             iconChatMenu.Source = LoadSvgIcon("checkmark.svg", 14).Source;
@@ -615,7 +614,7 @@ namespace GalreLor
             chatMenuDoneTimer.Start();
         }
 
-        // Chat und Untertitel des Raums zusammenführen (zeitlich sortiert) und als HTML speichern.
+        // Merges the room's chat and subtitles (sorted by time) and saves them as HTML.
         private bool TrySaveChatExport()
         {
             // Chat and subtitle entries are merged and sorted by timestamp so they appear
@@ -701,8 +700,8 @@ namespace GalreLor
             }
             catch (Exception ex)
             {
-                // Das Mitschreiben ist sekundär: bei einem Fehler wird es für
-                // diese Aufnahme eingestellt.
+                // The transcript is secondary: after an error it is stopped for
+                // this recording.
                 AddLog("The transcript file could not be written: " + ex.Message);
                 recordingTranscriptPath = null;
             }

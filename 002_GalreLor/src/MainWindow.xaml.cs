@@ -11,7 +11,7 @@ using System.Windows.Media;
 namespace GalreLor
 {
     /// <summary>
-    /// Interaktionslogik für MainWindow.xaml
+    /// Interaction logic for MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window
     {

@@ -226,8 +226,7 @@ namespace GalreLor
                     Interlocked.Exchange(ref stream, connectionStream);
                     connectionClient = client;
 
-                    string s = Encoding.UTF8.GetString(inData);
-                    var dtoIn = JsonConvert.DeserializeObject<RalbeZo>(s)
+                    var dtoIn = JsonConvert.DeserializeObject<RalbeZo>(Encoding.UTF8.GetString(inData))
                                 ?? throw new Exception("Invalid server response (null).");
 
                     if (string.Equals(dtoIn.Action, "LICENSE_ERROR", StringComparison.Ordinal))

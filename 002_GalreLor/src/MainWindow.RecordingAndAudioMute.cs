@@ -312,7 +312,7 @@ namespace GalreLor
             // divide so sub-second precision is kept; for example, 2.5 s at a 10 MHz frequency is
             // 25,000,000 * 16000 / 10,000,000 = 40,000 samples.
             return (Stopwatch.GetTimestamp() - start)
-                * 16000 / Stopwatch.Frequency;
+                * AUDIO_SAMPLE_RATE / Stopwatch.Frequency;
         }
 
         private void CaptureRecordingAudio(GalreLor.Core.Audio.RecordingAudioSource source, ReadOnlySpan<short> samples)
@@ -749,9 +749,9 @@ namespace GalreLor
         private string GetCurrentCursorType()
         {
             // cbSize must be set before GetCursorInfo is called.
-            MainWindow.CURSORINFO cursorInfo = new MainWindow.CURSORINFO
+            CURSORINFO cursorInfo = new CURSORINFO
             {
-                cbSize = Marshal.SizeOf<MainWindow.CURSORINFO>()
+                cbSize = Marshal.SizeOf<CURSORINFO>()
             };
             if (!GetCursorInfo(out cursorInfo))
             {

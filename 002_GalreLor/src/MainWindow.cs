@@ -75,7 +75,7 @@ namespace GalreLor
                 }
 
                 activeCameraDeviceIndex = deviceIndex;
-                coordinator.SetCameraCapture(new WindowsCameraCapture(deviceIndex, 55));
+                coordinator.SetCameraCapture(new WindowsCameraCapture(deviceIndex, jpegQuality: 55));
                 await coordinator.SetCameraDesiredAsync(true, CancellationToken.None);
             }
             catch (Exception ex)

@@ -39,9 +39,6 @@ using WpfButton = System.Windows.Controls.Button;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
-using System.Net.Sockets;
-using System.Net;
-using System.Diagnostics;
 using SWPoint = System.Windows.Point;
 using System.Windows.Media.Effects;
 using DColor = System.Drawing.Color;
@@ -131,7 +128,7 @@ namespace GalreLor
                     throw new InvalidDataException("The client update manifest is too large.");
                 output.Write(buffer, 0, read);
             }
-            return new UTF8Encoding(false, true).GetString(output.GetBuffer(), 0, checked((int)output.Length));
+            return StrictUtf8.GetString(output.GetBuffer(), 0, checked((int)output.Length));
         }
 
         private static void StartUpdateInstaller(string installerPath)
@@ -183,8 +180,8 @@ namespace GalreLor
                     }
 
                     client = new TcpClient();
-                    client.ReceiveTimeout = AUDIO_JITTER_HINT_WINDOW_MS;
-                    client.SendTimeout = AUDIO_JITTER_HINT_WINDOW_MS;
+                    client.ReceiveTimeout = CONNECTION_TIMEOUT_MS;
+                    client.SendTimeout = CONNECTION_TIMEOUT_MS;
                     client.Connect(serverHost, mainPort);
 
                     var connectionRoomPin = requestedRoomPin;
@@ -229,8 +226,7 @@ namespace GalreLor
                     Interlocked.Exchange(ref stream, connectionStream);
                     connectionClient = client;
 
-                    string s = Encoding.UTF8.GetString(inData);
-                    var dtoIn = JsonConvert.DeserializeObject<RalbeZo>(s)
+                    var dtoIn = JsonConvert.DeserializeObject<RalbeZo>(Encoding.UTF8.GetString(inData))
                                 ?? throw new Exception("Invalid server response (null).");
 
                     if (string.Equals(dtoIn.Action, "LICENSE_ERROR", StringComparison.Ordinal))
@@ -381,13 +377,13 @@ namespace GalreLor
                         // Display the actual room number while connected.
                         this.txtRoomId.Text = FormatRoomIdForDisplay(roomIdValue);
 
-                        // FSCL16 start the media transport, bound to the existing TCP stream and socket.
+                        // Start the media transport, bound to the existing TCP stream and socket.
                         mediaTransport = new WindowsMediaTransport(MyClientId,
                             () => client == connectionClient && connectionClient.Connected,
                             (dto, ct) => Task.Run(() => TryWriteDto(dto, connectionStream), ct),
                             (frame, ct) => Task.Run(() => SendFramePacket(frame, connectionStream), ct));
 
-                        // FSCL18: Construct the media coordinator, wire its events, and start it.
+                        // Construct the media coordinator, wire its events, and start it.
                         mediaCoordinator = new GalreLor.Core.Media.RoomMediaCoordinator(
                             mediaTransport,
                             MyClientId,
@@ -457,7 +453,7 @@ namespace GalreLor
                         }
                     }
                 }
-                else // Disconnect (FSCL21)
+                else // Disconnect
                 {
                     if (!ConfirmLeavingClosesOtherRooms())
                         return;
@@ -487,7 +483,7 @@ namespace GalreLor
                     pingThread = null; receiveServerThread = null;
                     connectedClients.Clear();
 
-                    // FSCL21: Leaving a room means "back to normal" - clean up ALL the sharing
+                    // Leaving a room means "back to normal" - clean up ALL the sharing
                     // state, not just sharingInProgress.
 
                     guestAutoShareOwners.Clear();
@@ -627,7 +623,7 @@ namespace GalreLor
 
         private async Task<QuavoVex.RalbeZo> SendRoomReservationRequestAsync(QuavoVex.RalbeZo request)
         {
-            using var reservationClient = new TcpClient { ReceiveTimeout = AUDIO_LATENCY_DECAY_AFTER_MS, SendTimeout = AUDIO_LATENCY_DECAY_AFTER_MS };
+            using var reservationClient = new TcpClient { ReceiveTimeout = ROOM_REQUEST_TIMEOUT_MS, SendTimeout = ROOM_REQUEST_TIMEOUT_MS };
             await reservationClient.ConnectAsync(serverHost, mainPort);
             var reservationStream = AuthenticateProductServer(reservationClient.GetStream(), serverHost);
             request.Secret = SERVER_SECRET;

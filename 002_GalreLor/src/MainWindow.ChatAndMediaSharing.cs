@@ -131,14 +131,13 @@ namespace GalreLor
                 // The entry is created inside the dispatcher call because ChatEntry may build UI
                 // objects such as thumbnails, which must be made on the UI thread.
                 ChatEntry entry = createEntry();
-                string filePath = entry.FilePath;
                 lstChat.Items.Add(entry);
                 lstChat.ScrollIntoView(lstChat.Items[lstChat.Items.Count - 1]);
                 btnSaveChat.IsEnabled = true;
                 chatExportDirty = true;
                 if (entry.ThumbnailError != null)
                 {
-                    AddLog("[Thumbnail] Could not load '" + filePath + "': " + entry.ThumbnailError);
+                    AddLog("[Thumbnail] Could not load '" + entry.FilePath + "': " + entry.ThumbnailError);
                 }
             });
         }
@@ -277,9 +276,7 @@ namespace GalreLor
             }
             AddDebugCamera($"[CAM] Selected camera device index {deviceIndex.Value}, requesting on");
             activeCameraDeviceIndex = deviceIndex.Value;
-            // Camera capture is given a value of 55 at construction; its meaning is defined by
-            // WindowsCameraCapture.
-            coordinator.SetCameraCapture(new WindowsCameraCapture(deviceIndex.Value, 55));
+            coordinator.SetCameraCapture(new WindowsCameraCapture(deviceIndex.Value, jpegQuality: 55));
             await coordinator.SetCameraDesiredAsync(true);
             AddDebugCamera("[CAM] SetCameraDesiredAsync(true) completed (CAMERA_INTENT_SET sent)");
         }
@@ -328,7 +325,7 @@ namespace GalreLor
                 selectedMonitor.Width,
                 selectedMonitor.Height,
                 DrawSharedOverlay,
-                AUDIO_LATENCY_STEP_MS);
+                jpegQuality: 50);
             coordinator.SetScreenCapture(activeScreenCapture);
             ShowOverlay(selectedMonitor);
             // When resuming after an elevated restart, the saved capture bounds replace the

@@ -73,7 +73,7 @@ internal sealed class ProcessLoopbackCapture : IDisposable
             // 32000.
             var format = new ProcessLoopbackInterop.LoopbackWaveFormat
             {
-                FormatTag = 1, // PCM
+                FormatTag = ProcessLoopbackInterop.WAVE_FORMAT_PCM,
                 Channels = 1,
                 SamplesPerSec = 16000,
                 BitsPerSample = 16,
@@ -82,8 +82,9 @@ internal sealed class ProcessLoopbackCapture : IDisposable
                 Size = 0
             };
             audioClient.Initialize(
-                0, // shared mode: a process loopback client supports shared only
-                0x88060000u, // event callback, loopback, auto-convert PCM, default SRC quality
+                ProcessLoopbackInterop.AUDCLNT_SHAREMODE_SHARED, // a process loopback client supports shared only
+                ProcessLoopbackInterop.AUDCLNT_STREAMFLAGS_EVENTCALLBACK | ProcessLoopbackInterop.AUDCLNT_STREAMFLAGS_LOOPBACK
+                    | ProcessLoopbackInterop.AUDCLNT_STREAMFLAGS_AUTOCONVERTPCM | ProcessLoopbackInterop.AUDCLNT_STREAMFLAGS_SRC_DEFAULT_QUALITY,
                 BufferDuration100ns,
                 0,
                 ref format,
@@ -131,7 +132,7 @@ internal sealed class ProcessLoopbackCapture : IDisposable
                         if (scratch.Length < frames) scratch = new short[frames];
                         // For a packet flagged silent the buffer content is not used, and zeros
                         // are delivered instead.
-                        if ((packetFlags & 2u) != 0) // silent packet
+                        if ((packetFlags & ProcessLoopbackInterop.AUDCLNT_BUFFERFLAGS_SILENT) != 0)
                             Array.Clear(scratch, 0, (int)frames);
                         else
                             Marshal.Copy(samples, scratch, 0, (int)frames);
@@ -166,9 +167,11 @@ internal sealed class ProcessLoopbackCapture : IDisposable
     {
         var activationParams = new ProcessLoopbackInterop.AudioClientActivationParams
         {
-            ActivationType = 1, // process loopback
+            ActivationType = ProcessLoopbackInterop.AUDIOCLIENT_ACTIVATION_TYPE_PROCESS_LOOPBACK,
             TargetProcessId = (uint)processId,
-            ProcessLoopbackMode = includeProcessTree ? 0 : 1 // include or exclude the target process tree
+            ProcessLoopbackMode = includeProcessTree
+                ? ProcessLoopbackInterop.PROCESS_LOOPBACK_MODE_INCLUDE_TARGET_PROCESS_TREE
+                : ProcessLoopbackInterop.PROCESS_LOOPBACK_MODE_EXCLUDE_TARGET_PROCESS_TREE
         };
 
         // The activation parameters and the PROPVARIANT wrapping them live in unmanaged memory for
@@ -181,7 +184,7 @@ internal sealed class ProcessLoopbackCapture : IDisposable
             Marshal.StructureToPtr(activationParams, paramsPointer, false);
             Marshal.StructureToPtr(new ProcessLoopbackInterop.PropVariantBlob
             {
-                Vt = 65, // VT_BLOB
+                Vt = ProcessLoopbackInterop.VT_BLOB,
                 BlobSize = (uint)paramsSize,
                 BlobData = paramsPointer
             }, propVariantPointer, false);
@@ -189,7 +192,7 @@ internal sealed class ProcessLoopbackCapture : IDisposable
             var completion = new CompletionHandler();
             var audioClientId = ProcessLoopbackInterop.IID_IAudioClient;
             ProcessLoopbackInterop.ActivateAudioInterfaceAsync(
-                "VAD\\Process_Loopback",
+                ProcessLoopbackInterop.VirtualAudioDeviceProcessLoopback,
                 ref audioClientId,
                 propVariantPointer,
                 completion,

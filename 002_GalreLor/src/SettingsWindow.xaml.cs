@@ -60,11 +60,11 @@ namespace GalreLor
 
         public string SpokenLanguage { get; private set; } = string.Empty;
 
-        public string ServerHost { get; private set; } = "tcp.rdpserver.example";
+        public string ServerHost { get; private set; } = UserSettings.DefaultServerHost;
 
-        public int MainPort { get; private set; } = 8888;
+        public int MainPort { get; private set; } = UserSettings.DefaultMainPort;
 
-        public int AudioPort { get; private set; } = 8889;
+        public int AudioPort { get; private set; } = UserSettings.DefaultAudioPort;
 
         internal Func<Window, Task>? CheckForUpdates { get; init; }
 
@@ -966,7 +966,7 @@ namespace GalreLor
 
             for (var index = 0; index < sampleCount; index++)
             {
-                var time = index / 16000d;
+                var time = index / (double)TestSampleRate;
                 var noteTime = time % 0.4;
                 var frequency = time < 0.4 ? 523.25 : 659.25;
                 // Rises over the first 30 ms of each note and falls to zero at 0.36 s, leaving 40

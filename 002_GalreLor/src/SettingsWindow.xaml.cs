@@ -37,8 +37,8 @@ namespace GalreLor
         private readonly Action pauseLiveAudio;
         private readonly Action resumeLiveAudio;
         private bool liveAudioPaused;
-        private NAudio.Wave.WaveInEvent? microphoneTest;
-        private NAudio.Wave.WaveOutEvent? speakerTest;
+        private WaveInEvent? microphoneTest;
+        private WaveOutEvent? speakerTest;
         private CancellationTokenSource? cameraTestCts;
         private bool isClosing;
 
@@ -883,8 +883,7 @@ namespace GalreLor
                             bitmap.Freeze();
                             imgCameraPreview.Source = bitmap;
                             txtCameraStatus.Text = "Live preview - you should see yourself.";
-                            txtCameraStatus.Foreground = new System.Windows.Media.SolidColorBrush(
-                                System.Windows.Media.Color.FromRgb(148, 163, 184));
+                            txtCameraStatus.Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184));
                         }
                         catch
                         {
@@ -940,11 +939,10 @@ namespace GalreLor
         private void ShowCameraError(string error)
         {
             txtCameraStatus.Text = "Camera test failed: " + error;
-            txtCameraStatus.Foreground = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb(248, 113, 113));
+            txtCameraStatus.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
         }
 
-        private void Camera_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void Camera_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The constructor sets the selection before the window is loaded; the IsLoaded check
             // keeps that from stopping a test.

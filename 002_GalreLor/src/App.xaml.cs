@@ -123,8 +123,7 @@ namespace GalreLor
         /// </summary>
         private static void LoadDebugSettings()
         {
-            var exe = AppDomain.CurrentDomain.BaseDirectory;
-            var path = Path.Combine(exe, "appsettings.json");
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
             // With no settings file, every debug switch keeps its false default.
             if (!File.Exists(path)) return;
             try

@@ -5,10 +5,9 @@ using GalreLor.Core.Media;
 namespace GalreLor.Media;
 
 /// <summary>
-/// A media transport fed by the Remote Desktop virtual channel: control messages
-/// travel as <c>RalbeZo</c> over the WTS channel and media frames
-/// travel as binary DVC data on the same channel, so sharing adds no listener,
-/// port or firewall rule.
+/// A media transport on the client's existing connection to the room server: control
+/// messages travel as <c>RalbeZo</c> JSON and media frames as binary packets on the same
+/// stream, so sharing adds no listener, port or firewall rule.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal sealed class WindowsMediaTransport : IMediaTransport
@@ -50,8 +49,8 @@ internal sealed class WindowsMediaTransport : IMediaTransport
 
     public Task SendMediaFrameAsync(ReadOnlyMemory<byte> frame, CancellationToken cancellationToken = default)
     {
-        // DVC writes are asynchronous from the caller's perspective: copying keeps
-        // the frame buffer reusable the moment the send returns.
+        // The write runs asynchronously: copying keeps the frame buffer reusable the
+        // moment the send returns.
         return _sendFrame(frame.ToArray(), cancellationToken);
     }
 

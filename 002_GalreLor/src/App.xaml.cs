@@ -113,9 +113,8 @@ namespace GalreLor
             // Debug switches are read after the startup gates and before the main window is built,
             // so the window sees the final values.
             LoadDebugSettings();
-            var w = new MainWindow();
-            MainWindow = w;
-            w.Show();
+            MainWindow = new MainWindow();
+            MainWindow.Show();
         }
 
         /// <summary>

@@ -269,8 +269,7 @@ internal sealed class WindowsScreenCapture : ITileDeltaScreenCapture
 
     private static ImageCodecInfo? GetJpegEncoder()
     {
-        var encoders = ImageCodecInfo.GetImageEncoders();
-        return encoders.FirstOrDefault(encoder => encoder.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
+        return ImageCodecInfo.GetImageEncoders().FirstOrDefault(encoder => encoder.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
     }
 
     /// <summary>

@@ -253,8 +253,7 @@ internal static class SessionRecordingMerger
 
         do
         {
-            uint flags;
-            MediaFoundationInterop.Check(reader.ReadSample(streamIndex, 0, out _, out flags, out long timestamp, out nint samplePtr));
+            MediaFoundationInterop.Check(reader.ReadSample(streamIndex, 0, out _, out uint flags, out long timestamp, out nint samplePtr));
             endOfStream = (flags & MediaFoundationInterop.SourceReaderEndOfStream) != 0;
 
             // A read can return no sample, for example alongside the end-of-stream flag. In a

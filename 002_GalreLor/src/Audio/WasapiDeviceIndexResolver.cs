@@ -1,4 +1,3 @@
-using GalreLor.Core.Audio;
 using NAudio.CoreAudioApi;
 
 namespace GalreLor.Audio;

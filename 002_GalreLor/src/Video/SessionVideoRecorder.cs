@@ -269,10 +269,10 @@ internal sealed class SessionVideoRecorder
         try
         {
             IMFMediaType videoOut = CreateMediaType(MFMediaType_Video, MFVideoFormat_H264);
-            Set(videoOut, MF_MT_AVG_BITRATE, (uint)VideoBitrate);
+            Set(videoOut, MF_MT_AVG_BITRATE, VideoBitrate);
             IMFMediaType videoIn = CreateMediaType(MFMediaType_Video, MFVideoFormat_RGB32);
             // A positive stride marks the rows as top-down.
-            Set(videoIn, MF_MT_DEFAULT_STRIDE, (uint)(Width * 4));
+            Set(videoIn, MF_MT_DEFAULT_STRIDE, Width * 4);
             Set(videoIn, MF_MT_ALL_SAMPLES_INDEPENDENT, 1u);
             foreach (IMFMediaType type in new[] { videoOut, videoIn })
             {
@@ -283,14 +283,14 @@ internal sealed class SessionVideoRecorder
             videoStream = AddStream(writer, videoOut, videoIn);
 
             IMFMediaType audioOut = CreateMediaType(MFMediaType_Audio, MFAudioFormat_AAC);
-            Set(audioOut, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, (uint)AacBytesPerSecond);
+            Set(audioOut, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, AacBytesPerSecond);
             IMFMediaType audioIn = CreateMediaType(MFMediaType_Audio, MFAudioFormat_PCM);
             Set(audioIn, MF_MT_AUDIO_BLOCK_ALIGNMENT, 2u);
-            Set(audioIn, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, (uint)(AudioSampleRate * 2));
+            Set(audioIn, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, AudioSampleRate * 2);
             foreach (IMFMediaType type in new[] { audioOut, audioIn })
             {
                 Set(type, MF_MT_AUDIO_BITS_PER_SAMPLE, 16u);
-                Set(type, MF_MT_AUDIO_SAMPLES_PER_SECOND, (uint)AudioSampleRate);
+                Set(type, MF_MT_AUDIO_SAMPLES_PER_SECOND, AudioSampleRate);
                 Set(type, MF_MT_AUDIO_NUM_CHANNELS, 1u);
             }
             audioStream = AddStream(writer, audioOut, audioIn);

@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace GalreLor
@@ -113,9 +112,8 @@ namespace GalreLor
             // Debug switches are read after the startup gates and before the main window is built,
             // so the window sees the final values.
             LoadDebugSettings();
-            var w = new MainWindow();
-            MainWindow = w;
-            w.Show();
+            MainWindow = new MainWindow();
+            MainWindow.Show();
         }
 
         /// <summary>
@@ -123,8 +121,7 @@ namespace GalreLor
         /// </summary>
         private static void LoadDebugSettings()
         {
-            var exe = AppDomain.CurrentDomain.BaseDirectory;
-            var path = Path.Combine(exe, "appsettings.json");
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
             // With no settings file, every debug switch keeps its false default.
             if (!File.Exists(path)) return;
             try
